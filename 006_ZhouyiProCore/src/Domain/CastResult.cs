@@ -20,6 +20,11 @@ public sealed record CastResult(
             .Where(p => ZhouyiCodes.IsChanging(Lines[p - 1]))
             .ToArray();
 
+    /// <summary>
+    /// A seeded cast can be reproduced from its seed; a manual entry carries none.
+    /// </summary>
+    public bool IsDigital => Seed.HasValue;
+
     public string PrimaryLinesKey =>
         new(Lines.Select(l => ZhouyiCodes.ToLineChar(l)).ToArray());
 

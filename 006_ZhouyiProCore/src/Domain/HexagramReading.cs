@@ -24,7 +24,7 @@ public sealed record HexagramReading(
     /// <summary>
     /// Depends only on FocusRule, not on ChangingLinePositions.
     /// </summary>
-    public bool IsQianKunAllChanging => FocusRule is FocusRule.YongJiu or FocusRule.YongLiu;
+    public bool IsQianKunAllChanging => FocusRule is FocusRule.QianUseNine or FocusRule.KunUseSix;
 
     /// <summary>
     /// Recomputed from Cast on every access.

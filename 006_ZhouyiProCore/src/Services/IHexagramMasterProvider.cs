@@ -15,9 +15,9 @@ public interface IHexagramMasterProvider
     /// <summary>
     /// Takes a six-line string instead of a number and returns the matching hexagram.
     /// </summary>
-    Hexagram FindByLines(string lines6);
+    Hexagram? FindByLines(string lines6);
     IReadOnlyList<LineText> GetLineTexts(int hexagramNo);
-    LineText FindLineText(int hexagramNo, int linePosition);
+    LineText? FindLineText(int hexagramNo, int linePosition);
     IReadOnlyList<MonthlyHexagram> GetMonthlyHexagrams();
 
     /// <summary>61-66 间贲、大畜等非主卦十二辟卦补充义；不属于 64 主卦，只能作为冻结的辅助展示。</summary>

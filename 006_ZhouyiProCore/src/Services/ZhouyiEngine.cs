@@ -143,12 +143,12 @@ public sealed class ZhouyiEngine : IZhouyiEngine
             Mutual: mutual,
             Opposite: opposite,
             Inverted: inverted,
-            ChangingPositions: changing,
-            RuleSet: ruleSet,
+            ChangingLinePositions: changing,
+            InterpretationRuleSet: ruleSet,
             FocusRule: focusRule,
-            FocusPositions: focusPositions,
+            FocusTargets: focusPositions,
             MasterVersion: EngineMasterVersion,
-            ComputationTrace: trace);
+            Warnings: trace);
     }
 
     /// <summary>
