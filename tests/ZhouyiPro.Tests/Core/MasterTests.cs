@@ -29,11 +29,39 @@ public class MasterTests
     }
 
     [Fact]
-    public void IntegrityOfTheHexagramData()
+    public void LineTextsIncludeUseNineAndUseSixOnly()
+    {
+        var qian = _master.GetLineTexts(1);
+        Assert.Equal(Enumerable.Range(1, 7), qian.Select(l => l.LinePosition));
+        Assert.StartsWith("初九：潛龍勿用", _master.FindLineText(1, 1)!.Original);
+        Assert.StartsWith("用九", _master.FindLineText(1, 7)!.Original);
+        Assert.StartsWith("用六", _master.FindLineText(2, 7)!.Original);
+
+        Assert.Equal(Enumerable.Range(1, 6), _master.GetLineTexts(24).Select(l => l.LinePosition));
+        Assert.Null(_master.FindLineText(24, 7));
+        Assert.All(_master.GetLineTexts(24), l => Assert.False(string.IsNullOrWhiteSpace(l.Yomikudashi + l.Gist + l.Commentary)));
+    }
+
+    [Fact]
+    public void CompleteMasterIsValid()
     {
         var report = new ZhouyiEngine().VerifyMaster();
 
-        Assert.Equal((64, 64, 8), (report.HexagramCount, report.UniqueLinesCount, report.TrigramCount));
-        Assert.All(report.Issues, issue => Assert.Contains("爻辞", issue));
+        Assert.Empty(report.Issues);
+        Assert.True(report.IsValid);
+        Assert.Equal((64, 64, 386, 8), (report.HexagramCount, report.UniqueLinesCount, report.LineTextCount, report.TrigramCount));
+    }
+
+    [Fact]
+    public void FocusedChangingLineHasItsText()
+    {
+        var engine = new ZhouyiEngine();
+        var cast = engine.Cast(new CastRequest(CastMethod.Manual, "", "", RyakuzeiHexagramNo: 11, RyakuzeiChangingLine: 5));
+        var reading = engine.Derive(new ReadingSubject("", "", ""), cast, ChangingLineRuleSet.ZhuXi);
+
+        Assert.Equal(FocusRule.ChangingLines, reading.FocusRule);
+        var line = _master.FindLineText(reading.Primary.No, reading.FocusTargets.Single());
+        Assert.NotNull(line);
+        Assert.StartsWith("六五：帝乙歸妹", line.Original);
     }
 }
