@@ -64,4 +64,18 @@ public class MasterTests
         Assert.NotNull(line);
         Assert.StartsWith("六五：帝乙歸妹", line.Original);
     }
+
+    [Theory]
+    [InlineData("総合")]
+    [InlineData("恋愛・結婚")]
+    [InlineData("仕事・転職")]
+    [InlineData("対人")]
+    [InlineData("金運")]
+    [InlineData("健康")]
+    public void CategoryReadingsAnswerEveryThemeLabel(string category)
+    {
+        Assert.All(_master.GetHexagrams(), h => Assert.False(string.IsNullOrWhiteSpace(_master.FindCategoryReading(h.No, category))));
+        Assert.Null(_master.FindCategoryReading(1, "占星術"));
+        Assert.Null(_master.FindCategoryReading(65, category));
+    }
 }
