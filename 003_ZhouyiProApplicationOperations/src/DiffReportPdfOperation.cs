@@ -28,7 +28,7 @@ public sealed record DiffReportPdfRequest(
     bool HasPriorReading,
     HexagramReading? PreviousReading,
     HexagramReading CurrentReading,
-    ReadingDiffResult Diff,
+    ReadingDiffResult? Diff,
     string CurrentStatusLine,
     string OutputDirectory,
     PractitionerProfile? Profile = null,

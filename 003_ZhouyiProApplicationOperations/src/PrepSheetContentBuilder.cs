@@ -54,7 +54,7 @@ public static class PrepSheetContentBuilder
         try
         {
             var seed = ZhouyiSeedFactory.ForMonthly(customer.CustomerId!, targetDate.Year, targetDate.Month);
-            var request = new CastRequest(CastMethod.DigitRandom, string.Empty, "総合", seed);
+            var request = new CastRequest(CastMethod.Coin, string.Empty, "総合", seed);
             var cast = engine.Cast(request);
             var subject = new ReadingSubject(customer.DisplayName, string.Empty, "総合");
             reading = engine.Derive(subject, cast);

@@ -63,7 +63,7 @@ public static class ReadingDiffBuilder
     /// Positions count upward from 1; 1 and 6 use their own names instead of numerals. A value
     /// outside 1–6 falls back to the number plus 爻, so 7 gives "7爻".
     /// </summary>
-    private static string PositionLabel(int position) => position switch
+    internal static string PositionLabel(int position) => position switch
     {
         1 => "初爻",
         2 => "二爻",
@@ -78,15 +78,15 @@ public static class ReadingDiffBuilder
     /// The two line-based rules list their FocusTargets through PositionLabel, and any rule not
     /// listed here is shown by its enum name.
     /// </summary>
-    private static string FocusDescription(HexagramReading reading)
+    internal static string FocusDescription(HexagramReading reading)
         => reading.FocusRule switch
         {
-            FocusRule.PrimaryHexagram => "本卦の卦辞",
-            FocusRule.TransformedHexagram => "之卦の卦辞",
-            FocusRule.SingleChangingLine => "変爻（" + string.Join("・", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
-            FocusRule.TransformedStableLine => "之卦側の不変爻（" + string.Join("・", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
-            FocusRule.QianAllNineYongJiu => "乾為天の用九",
-            FocusRule.KunAllSixYongLiu => "坤為地の用六",
+            FocusRule.PrimaryHexagramStatement => "本卦の卦辞",
+            FocusRule.TransformedHexagramStatement => "之卦の卦辞",
+            FocusRule.ChangingLines => "変爻（" + string.Join("・", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
+            FocusRule.UnchangedLines => "之卦側の不変爻（" + string.Join("・", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
+            FocusRule.QianUseNine => "乾為天の用九",
+            FocusRule.KunUseSix => "坤為地の用六",
             _ => reading.FocusRule.ToString(),
         };
 

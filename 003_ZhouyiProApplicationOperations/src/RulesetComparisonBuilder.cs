@@ -1,7 +1,7 @@
 /*
  * Builds every comparison row from fixed inputs, so repeated runs give the same rows. Build casts
  * once per digital method with the fixed seed and derives that cast under each of the three rule
- * sets. It then reuses the CoinToss lines as a Manual cast without a seed and derives that under
+ * sets. It then reuses the Coin lines as a Manual cast without a seed and derives that under
  * the same rule sets. BuildRow turns each reading into display text, using the shared Subject and
  * the method and rule-set arrays. Rows come out grouped by method in array order, each group in
  * rule-set order, with the Manual group last.
@@ -15,8 +15,8 @@ namespace ZhouyiPro.Application.Operations;
 /// 流派比較PDFの行を組み立てる純粋ロジック（UI・ファイルI/Oに依存しない）。
 /// </summary>
 /// <remarks>
-/// デジタル法5種（CoinToss/Yarrow/Plum/Hexagram/Dice）×ルール3系に、
-/// 先頭法（CoinToss）の爻をそのまま使う Manual×ルール3系を加えた計18通りを、
+/// デジタル法5種（Coin/Honzei/Chuzei/Ryakuzei/Dice）×ルール3系に、
+/// 先頭法（Coin）の爻をそのまま使う Manual×ルール3系を加えた計18通りを、
 /// 決定論的な固定シードで再現可能に比較する。
 /// </remarks>
 public static class RulesetComparisonBuilder
@@ -28,7 +28,7 @@ public static class RulesetComparisonBuilder
 
     /// <summary>
     /// デジタル法5種×ルール3系と Manual×ルール3系の計18通りを固定シードで算出する。
-    /// Manual 行は CoinToss の爻を seed なしで再構成した結果を使う。
+    /// Manual 行は Coin の爻を seed なしで再構成した結果を使う。
     /// </summary>
     public static IReadOnlyList<RulesetComparisonPdfRow> Build(IZhouyiEngine engine)
     {
@@ -39,9 +39,9 @@ public static class RulesetComparisonBuilder
         foreach (var method in DigitalMethods)
         {
             var cast = engine.Cast(new CastRequest(method, "", "総合", FixedSeed));
-            // The CoinToss cast is kept for the Manual rows, so Manual rows appear only while
-            // CoinToss stays in DigitalMethods.
-            if (method == CastMethod.CoinToss)
+            // The Coin cast is kept for the Manual rows, so Manual rows appear only while
+            // Coin stays in DigitalMethods.
+            if (method == CastMethod.Coin)
             {
                 coinTossCast = cast;
             }
@@ -52,11 +52,11 @@ public static class RulesetComparisonBuilder
             }
         }
 
-        // Manual 行は CoinToss の爻をそのまま使い、seed なしの CastResult として再構成する。
+        // Manual 行は Coin の爻をそのまま使い、seed なしの CastResult として再構成する。
         if (coinTossCast is not null)
         {
-            // Keeps the CoinToss lines and timestamp but drops the seed. The Manual rows therefore
-            // share their lines with the CoinToss rows and differ in method label and digital
+            // Keeps the Coin lines and timestamp but drops the seed. The Manual rows therefore
+            // share their lines with the Coin rows and differ in method label and digital
             // flag.
             var manualCast = new CastResult(CastMethod.Manual, coinTossCast.Lines, null, coinTossCast.Timestamp, "", "総合");
             foreach (var ruleSet in RuleSets)
@@ -85,15 +85,15 @@ public static class RulesetComparisonBuilder
         return new RulesetComparisonPdfRow(
             CastMethodLabel: castMethodLabel,
             IsDigital: isDigital,
-            RuleSetLabel: ZhouyiCodes.Label(ruleSet),
-            PrimaryDescription: $"第{primary.No}卦 {primary.Name}",
-            TransformedDescription: reading.HasNoChangingLine
+            ChangingLineRuleSetLabel: ZhouyiCodes.Label(ruleSet),
+            PrimaryLabel: $"第{primary.No}卦 {primary.Name}",
+            TransformedLabel: reading.HasNoChangingLine
                 ? "（変爻なし＝本卦と同じ）"
                 : $"第{transformed.No}卦 {transformed.Name}",
-            ChangingPositionsDescription: reading.HasNoChangingLine
+            ChangingLinesLabel: reading.HasNoChangingLine
                 ? "変爻なし"
                 : string.Join("・", reading.ChangingLinePositions.Select(PositionLabel)),
-            FocusDescription: FocusDescription(reading));
+            FocusLabel: FocusDescription(reading));
     }
 
     /// <summary>爻位の序数表記。</summary>
@@ -113,14 +113,14 @@ public static class RulesetComparisonBuilder
     /// </summary>
     private static string FocusDescription(HexagramReading reading) => reading.FocusRule switch
     {
-        FocusRule.NoChangingLines => "本卦の卦辞",
-        FocusRule.SingleChangingLine => $"之卦の卦辞",
-        FocusRule.PrimaryChangingLines =>
+        FocusRule.PrimaryHexagramStatement => "本卦の卦辞",
+        FocusRule.TransformedHexagramStatement => $"之卦の卦辞",
+        FocusRule.ChangingLines =>
             $"変爻（{string.Join("・", reading.FocusTargets.Select(PositionLabel))}）の爻辞",
-        FocusRule.TransformedUnchangedLines =>
+        FocusRule.UnchangedLines =>
             $"之卦側の不変爻（{string.Join("・", reading.FocusTargets.Select(PositionLabel))}）の爻辞",
-        FocusRule.UseAllYang => "乾為天の用九",
-        FocusRule.UseAllYin => "坤為地の用六",
+        FocusRule.QianUseNine => "乾為天の用九",
+        FocusRule.KunUseSix => "坤為地の用六",
         _ => reading.FocusRule.ToString(),
     };
 
@@ -132,10 +132,10 @@ public static class RulesetComparisonBuilder
 
     private static readonly CastMethod[] DigitalMethods =
     [
-        CastMethod.CoinToss,
-        CastMethod.YarrowStalk,
-        CastMethod.PlumBlossom,
-        CastMethod.Hexagram,
+        CastMethod.Coin,
+        CastMethod.Honzei,
+        CastMethod.Chuzei,
+        CastMethod.Ryakuzei,
         CastMethod.Dice,
     ];
 
@@ -144,8 +144,8 @@ public static class RulesetComparisonBuilder
     /// </summary>
     private static readonly ChangingLineRuleSet[] RuleSets =
     [
-        ChangingLineRuleSet.Kakei19A,
-        ChangingLineRuleSet.MacrobioticDayan,
-        ChangingLineRuleSet.PlumBlossomTaioTransformed,
+        ChangingLineRuleSet.ZhuXi,
+        ChangingLineRuleSet.AllChangingLines,
+        ChangingLineRuleSet.TransformedPrimary,
     ];
 }

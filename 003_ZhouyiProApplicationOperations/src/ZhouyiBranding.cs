@@ -10,7 +10,7 @@ public static class ZhouyiBranding
     /// <summary>既定の鑑定士プロフィール。</summary>
     public static PractitionerProfile DefaultProfile { get; } = new(
         StoreName: "易占プロ鑑定",
-        Tagline: "周易（六十四掛卦）に基づく日常の占い",
+        Tagline: "周易（六十四卦）に基づく日常の占い",
         UrlSlug: "",
         AccentColor: "#2F3B2E",
         BrandInitial: "易",

@@ -139,10 +139,10 @@ public static class ZhouyiFollowUpDetector
         // subject.
         var seed = ZhouyiSeedFactory.ForMonthly(customerId, year, month);
         var req = new CastRequest(
-            CastMethod.HexagramObserver, OraclePhrase: "", Topic: "総合", Seed: seed,
-            ManualLines: null, ManualLowerInner: null, ManualLowerOuter: null);
+            CastMethod.Coin, Question: "", Theme: "総合", Seed: seed,
+            ManualLines: null, RyakuzeiHexagramNo: null, RyakuzeiChangingLine: null);
         var result = engine.Cast(req);
-        var subject = new ReadingSubject(customerName, BirthDateLabel: "", Topic: "総合");
+        var subject = new ReadingSubject(customerName, Question: "", Theme: "総合");
         var reading = engine.Derive(subject, result);
         label = $"第{reading.Primary.No}卦 {reading.Primary.Name}";
         return reading.Primary.No;

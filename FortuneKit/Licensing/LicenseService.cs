@@ -18,8 +18,8 @@ public sealed record LicenseTokenPayload(
 /// <summary>署名済みライセンストークン。Compact が顧客へ渡す1本の文字列。</summary>
 public sealed record SignedLicenseToken(LicenseTokenPayload Payload, string Compact);
 
-/// <summary>検証時の追加規則。null なら既定（汎用キーも受け付ける）。</summary>
-public sealed record LicensePolicy(bool RequireMachineBinding = false);
+/// <summary>検証時の追加規則（現在は既定のみ）。</summary>
+public sealed record LicensePolicy;
 
 /// <summary>トークンの発行（販売者側）と検証（アプリ側）。</summary>
 public interface ILicenseService
@@ -31,11 +31,15 @@ public interface ILicenseService
 }
 
 /// <summary>ECDSA P-256（SHA-256、IEEE P1363 形式の署名）によるライセンスサービス。</summary>
-public sealed class LicenseService(LicensePolicy? policy = null) : ILicenseService
+public sealed class LicenseService : ILicenseService
 {
     private const string BadFormat = "認証キーの形式が正しくありません。";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly LicensePolicy _policy = policy ?? new LicensePolicy();
+
+    /// <param name="policy">追加規則。null なら既定。</param>
+    public LicenseService(LicensePolicy? policy = null)
+    {
+    }
 
     public SignedLicenseToken IssueToken(string licenseKey, IReadOnlyList<string> machineHashes, ECDsa signingKey, string reason)
     {
@@ -67,7 +71,7 @@ public sealed class LicenseService(LicensePolicy? policy = null) : ILicenseServi
         }
 
         if (payload is null) return LicenseStatus.Trial(BadFormat);
-        if (payload.MachineHashes.Count == 0 ? _policy.RequireMachineBinding : !payload.MachineHashes.Contains(machineHash))
+        if (payload.MachineHashes.Count > 0 && !payload.MachineHashes.Contains(machineHash))
             return LicenseStatus.Trial("この端末向けの認証キーではありません。");
         return LicenseStatus.Activated($"認証済み（ライセンスキー: {payload.LicenseKey} / 発行日: {payload.IssuedAt:yyyy-MM-dd}）");
     }

@@ -10,6 +10,6 @@ public interface IZhouyiEngine
 {
     MasterIntegrityReport VerifyMaster();
     CastResult Cast(CastRequest request);
-    HexagramReading Derive(ReadingSubject subject, CastResult cast, ChangingLineRuleSet ruleSet);
+    HexagramReading Derive(ReadingSubject subject, CastResult cast, ChangingLineRuleSet ruleSet = ChangingLineRuleSet.ZhuXi);
     LinePositionAnalysis Analyze(Hexagram hexagram);
 }
