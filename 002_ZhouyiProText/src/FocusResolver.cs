@@ -21,7 +21,7 @@ internal sealed record FocusLineItem(
     int Position,
     string PositionLabel,
     string RoleLabel,
-    LineText Line);
+    LineText? Line);
 
 /// <summary>焦点の規則説明と、読むべき卦辞・爻辞の一式。</summary>
 internal sealed record FocusMaterial(
@@ -44,7 +44,7 @@ internal static class FocusResolver
 
         switch (reading.FocusRule)
         {
-            case FocusRule.PrimaryStatement:
+            case FocusRule.PrimaryHexagramStatement:
                 // With exactly three changing lines, both statements are returned, the primary
                 // first as main and the transformed as reference; any other count under this rule
                 // yields the primary statement alone.
@@ -64,29 +64,29 @@ internal static class FocusResolver
                     ruleNote,
                     new[] { new FocusStatementItem(reading.Primary, "本卦") },
                     Array.Empty<FocusLineItem>());
-            case FocusRule.TransformedStatement:
+            case FocusRule.TransformedHexagramStatement:
                 return new FocusMaterial(
                     ruleNote,
                     new[] { new FocusStatementItem(reading.Transformed, "之卦") },
                     Array.Empty<FocusLineItem>());
-            case FocusRule.PrimaryChangingLines:
+            case FocusRule.ChangingLines:
                 return new FocusMaterial(
                     ruleNote,
                     Array.Empty<FocusStatementItem>(),
                     BuildLineItems(reading.Primary, reading.FocusTargets, master, BuildChangingRoleLabel(reading.FocusTargets.Count, isZhuXi)));
-            case FocusRule.TransformedUnchangedLines:
+            case FocusRule.UnchangedLines:
                 return new FocusMaterial(
                     ruleNote,
                     Array.Empty<FocusStatementItem>(),
                     BuildLineItems(reading.Transformed, reading.FocusTargets, master, BuildUnchangedRoleLabel(reading.FocusTargets.Count)));
-            // Both the YongJiu and YongLiu cases read from the primary hexagram at the
+            // Both the QianUseNine and KunUseSix cases read from the primary hexagram at the
             // FocusTargets positions and give every item one constant label.
-            case FocusRule.YongJiu:
+            case FocusRule.QianUseNine:
                 return new FocusMaterial(
                     ruleNote,
                     Array.Empty<FocusStatementItem>(),
                     BuildLineItems(reading.Primary, reading.FocusTargets, master, _ => "用九"));
-            case FocusRule.YongLiu:
+            case FocusRule.KunUseSix:
                 return new FocusMaterial(
                     ruleNote,
                     Array.Empty<FocusStatementItem>(),
@@ -135,7 +135,7 @@ internal static class FocusResolver
             int position = positions[index];
             // The line text and the position label are both keyed by the hexagram number and the
             // position, so the same position can carry a different label in a different hexagram.
-            LineText line = master.FindLineText(hexagram.No, position);
+            LineText? line = master.FindLineText(hexagram.No, position);
             items.Add(new FocusLineItem(
                 hexagram.No,
                 hexagram.Name,

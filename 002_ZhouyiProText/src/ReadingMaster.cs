@@ -140,7 +140,7 @@ internal static class ReadingMaster
         // Rule sets are checked before the count. The transformed-statement rule ignores the
         // count, and the all-lines rule applies only with at least one changing line, so a count
         // of 0 falls through to the Zhu Xi text.
-        if (ruleSet == ChangingLineRuleSet.TransformedHexagramStatement)
+        if (ruleSet == ChangingLineRuleSet.TransformedPrimary)
             return "「之卦の卦辞を主とする」方式のため、変爻の数によらず之卦の卦辞を読みます。";
         if (ruleSet == ChangingLineRuleSet.AllChangingLines && count > 0)
             return $"「全変爻を読む」方式のため、変爻{count}つすべての爻辞を読みます。";

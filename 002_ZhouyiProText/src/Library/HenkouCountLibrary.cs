@@ -6,7 +6,6 @@
  * code here changes the list after it is built, so every caller sees the same entries in the same
  * order.
  */
-using ZhouyiPro.Application.Library;
 
 namespace ZhouyiPro.Text.Library;
 
