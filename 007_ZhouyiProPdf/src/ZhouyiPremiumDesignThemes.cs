@@ -38,26 +38,26 @@ public static class ZhouyiPremiumDesignThemes
     public static ReportDesignTheme EkiSumi { get; }
         = new("eki-sumi", "易墨（墨×白・簡素な意匠・プレミアム限定）",
             new PdfPalette(
-                Primary: "#1C1C1A",     // 墨
-                Accent: "#8C8C7E",      // 淡墨
+                Navy: "#1C1C1A",        // 墨
+                Gold: "#8C8C7E",        // 淡墨
                 Surface: "#33342C",     // 薄墨
-                PrimaryLine: "#D8D6C8", // 淡い加賀白
-                PrimarySoft: "#F1EFE4", // 絹白
-                TextStrong: "#14140F",  // 濃墨
-                TextMuted: "#4B4A3E"),
+                Line: "#D8D6C8",        // 淡い加賀白
+                Washi: "#F1EFE4",       // 絹白
+                Ink: "#14140F",         // 濃墨
+                SubInk: "#4B4A3E"),
             "", "#F7F5EA", IsPremiumOnly: true);
 
     /// <summary>生成り紺（kinari-kon）。紺 #1D2F4E を一次色・金を添えとし、紙は生成り #FBF6EA。</summary>
     public static ReportDesignTheme KinariKon { get; }
         = new("kinari-kon", "生成り紺（生成り×紺・プレミアム限定）",
             new PdfPalette(
-                Primary: "#1D2F4E",     // 紺（一次色）
-                Accent: "#8E7A46",      // 金（添え）
+                Navy: "#1D2F4E",        // 紺（一次色）
+                Gold: "#8E7A46",        // 金（添え）
                 Surface: "#2C4468",     // 中紺
-                PrimaryLine: "#DCD3BE", // 生壁
-                PrimarySoft: "#F7F1E1", // 生成り絹
-                TextStrong: "#1B2333",  // 紺墨
-                TextMuted: "#55606E"),
+                Line: "#DCD3BE",        // 生壁
+                Washi: "#F7F1E1",       // 生成り絹
+                Ink: "#1B2333",         // 紺墨
+                SubInk: "#55606E"),
             "", "#FBF6EA", IsPremiumOnly: true);
 
     /// <summary>プレミアム意匠のカタログ。</summary>
