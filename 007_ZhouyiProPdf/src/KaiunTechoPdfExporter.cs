@@ -83,14 +83,14 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
         // months, so it includes whatever pages the layout actually produced.
         var pageCount = PdfPageCounter.Count(filePath);
 
-        // GeneratedAt is taken after writing, so it can differ slightly from the timestamp in the
+        // CreatedAt is taken after writing, so it can differ slightly from the timestamp in the
         // file name and from the creation date printed on the cover.
         return new KaiunTechoPdfResult(
-            FilePath: filePath,
-            FileSizeBytes: new FileInfo(filePath).Length,
+            OutputPath: filePath,
+            BytesWritten: new FileInfo(filePath).Length,
             PageCount: pageCount,
-            GeneratedAt: DateTimeOffset.Now,
-            StatusMessage: $"{request.Year}年の年間卦手帳を作成しました（{pageCount}頁）。");
+            CreatedAt: DateTimeOffset.Now,
+            Message: $"{request.Year}年の年間卦手帳を作成しました（{pageCount}頁）。");
     }
 
     /// <summary>表紙ページ。お名前・対象年・年運の本卦と、12ヶ月の一覧を載せます。</summary>

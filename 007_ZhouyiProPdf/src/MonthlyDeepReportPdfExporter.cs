@@ -172,7 +172,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
 
             page.Content().Column(column =>
             {
-                PdfReportComponents.AddHeading(column, ctx, "月運深掘りレポート", $"{request.Year}年　{ctx.Profile.Brand}");
+                PdfReportComponents.AddHeading(column, ctx, "月運深掘りレポート", $"{request.Year}年　{ctx.Profile.StoreName}");
 
                 column.Item().PaddingTop(24).AlignCenter()
                     .Text($"{request.Year}").FontSize(44).Bold().FontColor(p.Navy);

@@ -40,16 +40,7 @@ public static class ReportDesignThemes
         "白い紙に紺の見出しと罫線。", "#FFFFFF");
 
     /// <summary>標準の意匠の一覧（先頭が既定）。</summary>
-    public static IReadOnlyList<ReportDesignTheme> All { get; } =
-    [
-        Standard,
-        new("washi-kon", "和紙紺（和紙×紺）",
-            new PdfPalette("#1D2F4E", "#9A7B3E", "#2C4468", "#DDD5C3", "#F6F0E2", "#1F2430", "#5B6270"),
-            "生成りの和紙に紺と金。", "#FDFBF5"),
-        new("enji", "臙脂（生成り×臙脂）",
-            new PdfPalette("#6E2230", "#A07E45", "#8A3A47", "#E3D5CC", "#F8EFE8", "#2A1F20", "#675556", "#6E2230"),
-            "生成りの紙に臙脂の見出し。", "#FFFDF9"),
-    ];
+    public static IReadOnlyList<ReportDesignTheme> All { get; } = [Standard];
 
     /// <summary>id（大文字小文字を区別しない）で意匠を探す。見つからなければ null（既定の意匠で組む）。</summary>
     public static ReportDesignTheme? Resolve(string? id) =>
