@@ -62,3 +62,8 @@ public interface IMonthlyDeepReportPdfExporter
 {
     MonthlyDeepReportPdfResult Export(MonthlyDeepReportPdfRequest request);
 }
+
+public interface IMailReadingPdfExporter
+{
+    MailReadingPdfResult Export(MailReadingPdfRequest request);
+}
