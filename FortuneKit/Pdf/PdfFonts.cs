@@ -34,13 +34,19 @@ public static class PdfFonts
                 return;
             }
 
-            var files = fileNames.Select(f => Path.Combine(fontDirectory, f)).Where(File.Exists).ToList();
-            foreach (var file in files.Count > 0 ? files : InstalledMincho.Where(File.Exists).Take(1))
+            foreach (var file in ResolveFiles(fontDirectory, fileNames))
             {
                 using var stream = File.OpenRead(file);
                 FontManager.RegisterFontWithCustomName(familyName, stream);
             }
         }
+    }
+
+    /// <summary>fontDirectory にある fileNames のうち存在するもの。一つもなければインストール済みの明朝体（一つ、なければ空）。</summary>
+    public static IReadOnlyList<string> ResolveFiles(string fontDirectory, IEnumerable<string> fileNames)
+    {
+        var files = fileNames.Select(f => Path.Combine(fontDirectory, f)).Where(File.Exists).ToList();
+        return files.Count > 0 ? files : InstalledMincho.Where(File.Exists).Take(1).ToList();
     }
 }
 
