@@ -3,7 +3,7 @@ namespace ZhouyiPro.Presentation.Navigation;
 using System.Collections.Generic;
 
 /// <summary>AppShell の 1 ナビ項目。</summary>
-public sealed record NavItem(AppScreen Screen, string Label, string Glyph);
+public sealed record NavItem(AppScreen Screen, string Label, string Glyph = "");
 
 /// <summary>
 /// 現行 edition に対する AppScreen 許可ポリシー。本製品は Premium のみ全画面可、

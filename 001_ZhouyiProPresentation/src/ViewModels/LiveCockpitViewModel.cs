@@ -492,12 +492,12 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     /// </summary>
     private static string FocusRuleLine(HexagramReading reading) => reading.FocusRule switch
     {
-        FocusRule.PrimaryMain => "焦点：本卦の卦辞",
-        FocusRule.TransformedMain => "焦点：之卦の卦辞",
-        FocusRule.LineStatements => "焦点：変爻（" + string.Join("、", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
-        FocusRule.InTransformLines => "焦点：之卦側の不変爻（" + string.Join("、", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
-        FocusRule.YongJiu => "焦点：乾為天の用九",
-        FocusRule.YongLiu => "焦点：坤為地の用六",
+        FocusRule.PrimaryHexagramStatement => "焦点：本卦の卦辞",
+        FocusRule.TransformedHexagramStatement => "焦点：之卦の卦辞",
+        FocusRule.ChangingLines => "焦点：変爻（" + string.Join("、", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
+        FocusRule.UnchangedLines => "焦点：之卦側の不変爻（" + string.Join("、", reading.FocusTargets.Select(PositionLabel)) + "）の爻辞",
+        FocusRule.QianUseNine => "焦点：乾為天の用九",
+        FocusRule.KunUseSix => "焦点：坤為地の用六",
         _ => ""
     };
 

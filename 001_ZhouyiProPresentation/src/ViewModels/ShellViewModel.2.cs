@@ -175,11 +175,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             NavItems.Add(item);
         }
 
-        // ParseCastMethod maps an unknown label to ThreeCoins, so only a recognised non-coin
+        // ParseCastMethod maps an unknown label to Coin, so only a recognised non-coin
         // method triggers the reset.
-        if (trial && ParseCastMethod(SelectedCastMethodLabel) != CastMethod.ThreeCoins)
+        if (trial && ParseCastMethod(SelectedCastMethodLabel) != CastMethod.Coin)
         {
-            SelectedCastMethodLabel = ZhouyiCodes.Label(CastMethod.ThreeCoins);
+            SelectedCastMethodLabel = ZhouyiCodes.Label(CastMethod.Coin);
         }
 
         // These properties are computed from the edition and trial state, so the view must be told
@@ -207,20 +207,20 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>現在の流派の概要（表示用の一行文字列）。</summary>
     public string CurrentRulesetLabel => $"{CurrentRuleset.DisplayName}（立筮法: {ZhouyiCodes.Label(CurrentRuleset.DefaultCastMethod)}／変爻解釈: {ZhouyiCodes.Label(CurrentRuleset.ChangingLineRuleSet)}／" +
-                                          $"用九用六: {(CurrentRuleset.UseQianKunSpecialLines ? "採用" : "不採用")}／表示: {(CurrentRuleset.DisplayMode == DerivedHexagramDisplayMode.AllEightInFiveHex ? "五卦一望" : "本卦・之卦のみ")}）";
+                                          $"用九用六: {(CurrentRuleset.UseQianKunSpecialLines ? "採用" : "不採用")}／表示: {(CurrentRuleset.DisplayMode == DerivedHexagramDisplayMode.AllFive ? "五卦一望" : "本卦・之卦のみ")}）";
 
     /// <summary>
-    /// The FirstOrDefault overload with a default value returns ThreeCoins when no method's label
+    /// The FirstOrDefault overload with a default value returns Coin when no method's label
     /// matches, including for an empty label.
     /// </summary>
     private static CastMethod ParseCastMethod(string label) =>
-        Enum.GetValues<CastMethod>().FirstOrDefault(m => ZhouyiCodes.Label(m) == label, CastMethod.ThreeCoins);
+        Enum.GetValues<CastMethod>().FirstOrDefault(m => ZhouyiCodes.Label(m) == label, CastMethod.Coin);
 
     /// <summary>
-    /// Any label that matches no rule falls back to SimpleClassical.
+    /// Any label that matches no rule falls back to ZhuXi.
     /// </summary>
     private static ChangingLineRuleSet ParseChangingRule(string label) =>
-        Enum.GetValues<ChangingLineRuleSet>().FirstOrDefault(m => ZhouyiCodes.Label(m) == label, ChangingLineRuleSet.SimpleClassical);
+        Enum.GetValues<ChangingLineRuleSet>().FirstOrDefault(m => ZhouyiCodes.Label(m) == label, ChangingLineRuleSet.ZhuXi);
 
     // ---------------- コマンド ----------------
 
@@ -233,7 +233,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var method = ParseCastMethod(SelectedCastMethodLabel);
         // The trial check is repeated here because the method label can change after the trial
         // restrictions were applied.
-        if (IsTrial && method != CastMethod.ThreeCoins)
+        if (IsTrial && method != CastMethod.Coin)
         {
             StatusMessage = "体験版では三枚銅貨法のみお試しいただけます。ライセンス認証で他の立筮法・手動入力もご利用いただけます。";
             return;
@@ -338,7 +338,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         var subject = new ReadingSubject(displayName, question, theme);
         // The changing-line rule comes from the ruleset selected at cast time.
-        var reading = _engine.Derive(subject, cast, CurrentRuleset.ChangingLineRuleSet);
+        var reading = _engine.Derive(subject, cast, CurrentRuleset.ChangingLineRuleSet, CurrentRuleset.UseQianKunSpecialLines);
         LastReading = reading;
         var text = _readingTextGenerator.Generate(reading, theme);
         PreviewText = ApplyTrialTextCap(text);
@@ -380,7 +380,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Fields are joined with pipes, and a null seed renders as nothing, e.g.
-    /// "ご相談者|Q|T|ThreeCoins|" for a seedless cast.
+    /// "ご相談者|Q|T|Coin|" for a seedless cast.
     /// </summary>
     private static string MakeReadingSubjectKey(string displayName, string question, string theme, CastMethod method, long? seed) =>
         $"{displayName}|{question}|{theme}|{method}|{seed}";

@@ -21,7 +21,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZhouyiPro.Application.Readings;
 using ZhouyiPro.Core.Domain;
-using ZhouyiPro.Core.Primitives;
 using ZhouyiPro.Presentation.Models;
 using ZhouyiPro.Presentation.Navigation;
 using ZhouyiPro.Rulesets;
@@ -225,21 +224,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // is not awaited.
         if (PreviewPages.Count > 0 || IsPreviewBusy)
         {
-            RefreshPreviewAsync(_previewKind);
+            _ = RefreshPreviewAsync(_previewKind);
         }
     }
 
     /// <summary>
     /// Matching is case-insensitive after ToLowerInvariant; null or any unknown string maps to
-    /// HexagramZ40, so "FULL" selects the complete report and "xyz" gives the default kind.
+    /// Standard, so "FULL" selects the complete report and "xyz" gives the default kind.
     /// </summary>
     private static ReportExportKind MapKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
-        "summary" => ReportExportKind.ReadingSummary,
-        "detail" or "hexagram-detail" => ReportExportKind.ReadingDetail,
+        "summary" => ReportExportKind.Summary,
+        "detail" or "hexagram-detail" => ReportExportKind.HexagramDetail,
         "compatibility" => ReportExportKind.Compatibility,
-        "premium" or "complete" or "完全" or "full" => ReportExportKind.CompleteZhouyiReport,
-        _ => ReportExportKind.HexagramZ40,
+        "premium" or "complete" or "完全" or "full" => ReportExportKind.Complete,
+        _ => ReportExportKind.Standard,
     };
 
     /// <summary>完全版鑑定書の本文を生成する。</summary>
@@ -306,7 +305,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             // Focus lines get a suffix on their label so the report marks them without a separate
             // column.
-            lines.Add(new("爻辞（本卦）", lineText.PositionLabel + (lineText.IsFocus ? "（焦点）" : ""), lineText.Yomikudashi, lineText.Commentary));
+            lines.Add(new("爻辞", lineText.PositionLabel + (lineText.IsFocus ? "（焦点）" : ""), lineText.Yomikudashi, lineText.Commentary));
         }
         return lines;
     }
@@ -365,19 +364,19 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     CurrentProfile(),
                     new[] { "", "", CompatibilitySvg },
                     IsTrial,
-                    DesignTheme: SelectedDesignThemeId)
+                    DesignThemeId: SelectedDesignThemeId)
                 : new ReportExportRequest(
                 LastReading!.Subject.DisplayName,
                 IntakeThemeText,
                 CurrentRuleset.DisplayName,
-                exportKind == ReportExportKind.CompleteZhouyiReport ? BuildCompleteReportText(LastReading) : (ReadingEditorText ?? PreviewText ?? ""),
+                exportKind == ReportExportKind.Complete ? BuildCompleteReportText(LastReading) : (ReadingEditorText ?? PreviewText ?? ""),
                 BuildReportLines(LastReading),
                 saveFolder,
                 exportKind,
                 CurrentProfile(),
                 new[] { HexagramBoardSvg, LinePositionSvg, "", FiveHexagramMapSvg },
                 IsTrial,
-                DesignTheme: SelectedDesignThemeId);
+                DesignThemeId: SelectedDesignThemeId);
             var result = await _exportPdf.ExecuteAsync(request);
             PdfStatusMessage = result.Message + "\n" + result.OutputPath;
             StatusMessage = result.Message;
@@ -413,7 +412,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 CurrentProfile(),
                 new[] { "", "", CompatibilitySvg },
                 IsTrial,
-                DesignTheme: SelectedDesignThemeId);
+                DesignThemeId: SelectedDesignThemeId);
         }
         if (LastReading is null || string.IsNullOrWhiteSpace(PreviewText))
         {
@@ -423,14 +422,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             LastReading.Subject.DisplayName,
             IntakeThemeText,
             CurrentRuleset.DisplayName,
-            exportKind == ReportExportKind.CompleteZhouyiReport ? BuildCompleteReportText(LastReading) : (ReadingEditorText ?? PreviewText ?? ""),
+            exportKind == ReportExportKind.Complete ? BuildCompleteReportText(LastReading) : (ReadingEditorText ?? PreviewText ?? ""),
             BuildReportLines(LastReading),
             Path.GetTempPath(),
             exportKind,
             CurrentProfile(),
             new[] { HexagramBoardSvg, LinePositionSvg, "", FiveHexagramMapSvg },
             IsTrial,
-            DesignTheme: SelectedDesignThemeId);
+            DesignThemeId: SelectedDesignThemeId);
     }
 
     [RelayCommand]
@@ -621,11 +620,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var snapshot = new ReadingSnapshotDto(
             Method: cast.Method.ToString(),
             Seed: cast.Seed,
-            ManualLines: cast.Method == CastMethod.ManualInput && cast.Seed is null
+            ManualLines: cast.Method == CastMethod.Manual && cast.Seed is null
                 ? cast.Lines.Select(l => (int)l).ToArray()
                 : null,
-            Bonus2: null,
-            Bonus3: null,
+            RyakuzeiHexagramNo: null,
+            RyakuzeiChangingLine: null,
             Question: reading.Subject.Question,
             Theme: reading.Subject.Theme,
             DisplayName: reading.Subject.DisplayName,
@@ -669,7 +668,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     {
                         // A known method name is shown with its display label; an unrecognised
                         // name is shown as stored.
-                        method = Enum.TryParse<CastMethod>(snapshot.Method, out var parsedMethod) ? ZhouyiCodes.Label(parsedMethod) : snapshot.Method;
+                        method = Enum.TryParse<CastMethod>(snapshot.Method, out var parsedMethod) ? ZhouyiCodes.Label(parsedMethod) : snapshot.Method ?? "";
                         summary = $"第{snapshot.PrimaryNo}卦 {snapshot.PrimaryName}";
                     }
                 }

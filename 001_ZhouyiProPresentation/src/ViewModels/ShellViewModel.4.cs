@@ -15,7 +15,6 @@ using ZhouyiPro.Core.Domain;
 using ZhouyiPro.Presentation.Models;
 using ZhouyiPro.Presentation.Navigation;
 using ZhouyiPro.Rulesets;
-using ZhouyiPro.Text.Master;
 
 namespace ZhouyiPro.Presentation.ViewModels;
 
@@ -46,17 +45,17 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Stored lines are used only when there are exactly six, one per line of the hexagram;
             // any other length falls back to casting again from the stored seed.
             var request = snap.ManualLines is { Length: 6 }
-                ? new CastRequest(method, snap.Question, snap.Theme,
+                ? new CastRequest(method, snap.Question ?? "", snap.Theme ?? "",
                     ManualLines: snap.ManualLines.Select(v => (LineValue)v).ToArray())
-                : new CastRequest(method, snap.Question, snap.Theme, snap.Seed);
+                : new CastRequest(method, snap.Question ?? "", snap.Theme ?? "", snap.Seed);
             var result = _engine.Cast(request);
 
             // The intake fields are filled first so the input screen matches the replayed reading
             // before the result is applied and the chart screen is shown.
-            IntakeDisplayName = snap.DisplayName;
-            IntakeQuestion = snap.Question;
-            IntakeThemeText = snap.Theme;
-            ApplyCastResult(result, snap.DisplayName, snap.Question, snap.Theme, false);
+            IntakeDisplayName = snap.DisplayName ?? "";
+            IntakeQuestion = snap.Question ?? "";
+            IntakeThemeText = snap.Theme ?? "";
+            ApplyCastResult(result, snap.DisplayName ?? "", snap.Question ?? "", snap.Theme ?? "", false);
             StatusMessage = "過去の鑑定を再現しました。";
             SelectedScreen = AppScreen.Chart;
         }
@@ -357,7 +356,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // case-sensitive substring match. For example, an entry matching two keywords ranks above
         // one matching one, and ties keep catalog order.
         var hits = MasterCatalog.Faq
-            .Select(e => (Text: e.Text, Score: e.Keywords.Count(k => question.Contains(k, StringComparison.Ordinal))))
+            .Select(e => (Text: e.Answer, Score: e.Keywords.Count(k => question.Contains(k, StringComparison.Ordinal))))
             .Where(x => x.Score > 0)
             .OrderByDescending(x => x.Score)
             .Take(2)
@@ -365,7 +364,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             .ToList();
         // With no matches, the first two FAQ entries are used, so the catalog must hold at least
         // two.
-        return hits.Count > 0 ? hits : [MasterCatalog.Faq[0].Text, MasterCatalog.Faq[1].Text];
+        return hits.Count > 0 ? hits : [MasterCatalog.Faq[0].Answer, MasterCatalog.Faq[1].Answer];
     }
 
     private string CurrentReadingSummaryForAi()

@@ -13,9 +13,6 @@ using System.Linq;
 using Microsoft.Win32;
 using FortuneKit.Presentation.ViewModels;
 using CommunityToolkit.Mvvm.Input;
-using ZhouyiPro.Application.Consulting;
-using ZhouyiPro.Application.Export;
-using ZhouyiPro.Application.Partners;
 using ZhouyiPro.Application.Readings;
 using ZhouyiPro.Core.Domain;
 using ZhouyiPro.Core.Services;
@@ -64,10 +61,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var positionLabel = isSpecial ? (r.Primary.No == 1 ? "用九" : "用六") : DictionaryViewModel.PositionLabelOf(l.LinePosition);
             var isChanging = isSpecial ? r.IsQianKunAllChanging : r.ChangingLinePositions.Contains(l.LinePosition);
             // Because `is ... or ...` binds tighter than &&, an ordinary line is focus only when
-            // it is in FocusTargets and the rule is ChangingLines or StableLinesOfTransformed. The
+            // it is in FocusTargets and the rule is ChangingLines or UnchangedLines. The
             // special line is focus exactly when all lines of Qian or Kun change.
             var isFocus = isSpecial ? r.IsQianKunAllChanging
-                : r.FocusTargets.Contains(l.LinePosition) && r.FocusRule is FocusRule.ChangingLines or FocusRule.StableLinesOfTransformed;
+                : r.FocusTargets.Contains(l.LinePosition) && r.FocusRule is FocusRule.ChangingLines or FocusRule.UnchangedLines;
             var isYang = isSpecial ? r.Primary.No == 1 : r.Primary.IsYang(l.LinePosition);
             PrimaryLineTexts.Add(new LineTextRow(l.LinePosition, positionLabel, isYang, isChanging, isFocus, l.Original, l.Yomikudashi, l.Commentary, string.Join("・", l.Verdicts)));
         }
@@ -99,12 +96,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private static string FocusLabel(HexagramReading reading) => reading.FocusRule switch
     {
-        FocusRule.NoChanging => "本卦の卦辞が焦点です。",
-        FocusRule.TransformedHexagramJudgment => "之卦の卦辞が焦点です。",
+        FocusRule.PrimaryHexagramStatement => "本卦の卦辞が焦点です。",
+        FocusRule.TransformedHexagramStatement => "之卦の卦辞が焦点です。",
         FocusRule.ChangingLines => $"変爻（{string.Join("、", reading.FocusTargets.Select(DictionaryViewModel.PositionLabelOf))}）の爻辞が焦点です。",
-        FocusRule.StableLinesOfTransformed => $"之卦側の不変爻（{string.Join("、", reading.FocusTargets.Select(DictionaryViewModel.PositionLabelOf))}）の爻辞が焦点です。",
-        FocusRule.QianKunAllChanging => "乾為天の用九が焦点です。",
-        FocusRule.KunAllChanging => "坤為地の用六が焦点です。",
+        FocusRule.UnchangedLines => $"之卦側の不変爻（{string.Join("、", reading.FocusTargets.Select(DictionaryViewModel.PositionLabelOf))}）の爻辞が焦点です。",
+        FocusRule.QianUseNine => "乾為天の用九が焦点です。",
+        FocusRule.KunUseSix => "坤為地の用六が焦点です。",
         _ => "",
     };
 
@@ -127,13 +124,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private string FortuneCustomerName => SelectedCustomer?.DisplayName ?? (string.IsNullOrWhiteSpace(IntakeDisplayName) ? "ご相談者" : IntakeDisplayName.Trim());
 
     /// <summary>
-    /// The cast method is always StandardCoin whatever the ruleset's default. Only the
+    /// The cast method is always Coin whatever the ruleset's default. Only the
     /// changing-line rule comes from the current ruleset, so switching rulesets can change the
     /// derived result for the same seed.
     /// </summary>
     private HexagramReading DeriveFromSeed(string name, string theme, long seed, string question = "")
     {
-        var cast = _engine.Cast(new CastRequest(CastMethod.StandardCoin, question, theme, Seed: seed));
+        var cast = _engine.Cast(new CastRequest(CastMethod.Coin, question, theme, Seed: seed));
         return _engine.Derive(new ReadingSubject(name, question, theme), cast, CurrentRuleset.ChangingLineRuleSet);
     }
 
@@ -246,7 +243,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private void SaveUserDefinedRuleset()
     {
         // The profile always uses the id USER_DEFINED, and its display mode is AllFive or
-        // ThreeRelated depending on the checkbox.
+        // PrimaryAndTransformedOnly depending on the checkbox.
         var profile = new ZhouyiRulesetProfile(
             "USER_DEFINED",
             "zhouyi_ruleset_v1",
@@ -254,7 +251,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             ParseCastMethod(UserDefinedCastMethodLabel),
             ParseChangingRule(UserDefinedChangingRuleLabel),
             UserDefinedUseQianKun,
-            UserDefinedShowAllFive ? DerivedHexagramDisplayMode.AllFive : DerivedHexagramDisplayMode.ThreeRelated,
+            UserDefinedShowAllFive ? DerivedHexagramDisplayMode.AllFive : DerivedHexagramDisplayMode.PrimaryAndTransformedOnly,
             "各軸（立筮法・変爻解釈規則・用九用六の採否・導出卦の表示範囲）を自分で組み合わせた流派です。");
         // Saving and refreshing the catalog come before selecting USER_DEFINED, so the catalog
         // holds the new profile by the time the selection and comparison table read it.

@@ -90,6 +90,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private bool _isSyncingNav;
 
     // ── 顧客管理 ──
+    [ObservableProperty] private CustomerListItem? _selectedCustomer;
     public ObservableCollection<CustomerListItem> Customers { get; } = new();
     public ObservableCollection<SelectableMember> GroupMembers { get; } = new();
     public ObservableCollection<GroupPairRow> GroupPairs { get; } = new();
@@ -120,7 +121,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _selectedRulesetId = "STANDARD_COIN";
 
     /// <summary>立筮法。</summary>
-    [ObservableProperty] private string _selectedCastMethodLabel = ZhouyiCodes.Label(CastMethod.StandardCoin);
+    [ObservableProperty] private string _selectedCastMethodLabel = ZhouyiCodes.Label(CastMethod.Coin);
 
     /// <summary>
     /// Built once from every CastMethod value in declaration order through ZhouyiCodes.Label. The
@@ -173,14 +174,14 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _changingSummaryText = "";
     [ObservableProperty] private string _castSignatureText = "";
     [ObservableProperty] private string? _previewText;
-    [ObservableProperty] private string _readingEditorText;
+    [ObservableProperty] private string? _readingEditorText;
     /// <summary>
     /// The text begins with two newlines and a rule line so that, appended to a reading, it forms
     /// its own block rather than joining the last paragraph.
     /// </summary>
     private const string TrialTextFooterNotice = "\n\n────────\n※体験版では、三枚銅貨法による立筮と鑑定文の閲覧までをお試しいただけます。本筮法・略筮法などその他の立筮法・手動入力・PDF鑑定書・相性鑑定・顧客管理は製品版の機能です。";
     [ObservableProperty] private bool _isPreviewBusy;
-    [ObservableProperty] private string _previewStatus;
+    [ObservableProperty] private string? _previewStatus;
     /// <summary>
     /// This label is fixed text, unlike the cast-method labels that come from ZhouyiCodes.
     /// </summary>
@@ -200,12 +201,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _monthlyHexagramBandSvg = "";
 
     // ── ルールセット・オーナー編集 ──
-    [ObservableProperty] private string _userDefinedCastMethodLabel = ZhouyiCodes.Label(CastMethod.StandardCoin);
+    [ObservableProperty] private string _userDefinedCastMethodLabel = ZhouyiCodes.Label(CastMethod.Coin);
     /// <summary>
     /// The owner-edit defaults use the same Label calls as the option lists, so each picker starts
     /// on a valid entry.
     /// </summary>
-    [ObservableProperty] private string _userDefinedChangingRuleLabel = ZhouyiCodes.Label(ChangingLineRuleSet.StandardChanging);
+    [ObservableProperty] private string _userDefinedChangingRuleLabel = ZhouyiCodes.Label(ChangingLineRuleSet.ZhuXi);
     [ObservableProperty] private bool _userDefinedUseQianKun = true;
     [ObservableProperty] private bool _userDefinedShowAllFive = true;
 
