@@ -93,10 +93,10 @@ public sealed class ChildViewModelTests : IDisposable
         Assert.Equal(pack.Greeting, new JsonMailTemplateStore(_factory.P("mail-templates.json")).Load().Greeting);
         pack.OutputFolder = _factory.P("mail");
         pack.ExportPdfCommand.Execute(null);
-        var request = _factory.MailExporter.Last!;
-        Assert.Equal("サンプル 花子 様（総合）", request.Greeting);
-        Assert.Equal(pack.DraftText, request.DraftBody);
-        Assert.Contains(_factory.P("mail"), pack.StatusMessage);
+        var pdf = Assert.Single(Directory.GetFiles(_factory.P("mail"), "*.pdf"));
+        Assert.Contains(pdf, pack.StatusMessage);
+        var text = Pdf.PdfExporterTests.ReadPdf(pdf, FortuneKit.Pdf.PdfPageCounter.Count(pdf));
+        Assert.Contains("サンプル花子様(総合)", text.Replace(" ", ""));
     }
 
     [Fact]

@@ -45,7 +45,6 @@ internal sealed class ShellFactory : IDisposable
     public string Dir { get; } = TestReadings.TempDir();
     public FakeDialog Dialog { get; } = new();
     public FakePicker Picker { get; } = new();
-    public FakeMailExporter MailExporter { get; } = new();
     public JsonReportLayoutStore LayoutStore => new(P("report-layout.json"));
     public string P(string name) => Path.Combine(Dir, name);
 
@@ -79,7 +78,7 @@ internal sealed class ShellFactory : IDisposable
             new CreateReadingSessionUseCase(customers), new ListReadingSessionsUseCase(customers),
             new InitializePracticeStoreUseCase(practice), new CreateAppointmentUseCase(practice), new ListAppointmentsUseCase(practice),
             new GetRevenueSummaryUseCase(practice), new GetMonthlyRevenueUseCase(practice),
-            new JsonCockpitNoteStore(P("cockpit-notes.json")), new JsonMailTemplateStore(P("mail-templates.json")), MailExporter);
+            new JsonCockpitNoteStore(P("cockpit-notes.json")), new JsonMailTemplateStore(P("mail-templates.json")), new ZhouyiPro.Pdf.MailReadingPdfExporter());
     }
 
     /// <summary>A token for this machine's identity, signed by the given key (the test's own by default).</summary>
@@ -116,12 +115,4 @@ internal sealed class FakePicker : ISaveLocationPicker
 {
     public string? Folder { get; set; }
     public string? PickFolder(string title, string? initialFolder) => Folder;
-}
-
-/// <summary>Stands in for the mail PDF exporter (written elsewhere); keeps the last request.</summary>
-internal sealed class FakeMailExporter : IMailReadingPdfExporter
-{
-    public MailReadingPdfRequest? Last { get; private set; }
-    public MailReadingPdfResult Export(MailReadingPdfRequest request) =>
-        new(Path.Combine((Last = request).OutputDirectory, "mail.pdf"), 1, 1, request.DraftBody.Length, DateTimeOffset.Now, "作成しました。");
 }
