@@ -735,7 +735,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "転職を考えています。今後の仕事の進め方について教えてください。";
         shell.IntakeThemeText = "仕事・転職";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         // The intake is fixed to one sample case and a fixed seed, so every run exports the same
         // reading.
         shell.RecomputeReadingWithSeed(20260614L);
@@ -826,7 +826,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "転職を考えています。今後の仕事の進め方について教えてください。";
         shell.IntakeThemeText = "仕事・転職";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
         // The diff needs a current reading. A null LastReading after the recompute throws and
         // stops the mode.
@@ -851,7 +851,7 @@ public partial class App : WpfApplication
             // always gives the same seed.
             var seed = from.Year * 10000L + from.Month * 100L + from.Day;
             var castResult = engine.Cast(new ZhouyiPro.Core.Domain.CastRequest(
-                ZhouyiPro.Core.Domain.CastMethod.CoinFixed, shell.IntakeQuestion, shell.IntakeThemeText, seed, null));
+                ZhouyiPro.Core.Domain.CastMethod.Coin, shell.IntakeQuestion, shell.IntakeThemeText, seed, null));
             // The previous reading uses the changing-line rules of the current ruleset, so both
             // readings are derived under the same rules and differ only by their casts.
             previous = engine.Derive(
@@ -989,7 +989,7 @@ public partial class App : WpfApplication
             {
                 // Each pair is computed by display name under the overall theme "総合", whatever
                 // theme the intake currently holds.
-                var result = shell.ComputeCompatibility(customers[i].DisplayName, customers[j].DisplayName, themeName: "総合");
+                var result = shell.ComputeCompatibility(customers[i].DisplayName, customers[j].DisplayName, theme: "総合");
                 entries.Add(new FamilyMatrixPairEntry(customers[i].DisplayName, customers[j].DisplayName, result));
             }
         }
@@ -1031,7 +1031,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "転職を考えています。今後の仕事の進め方について教えてください。";
         shell.IntakeThemeText = "仕事・転職";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
         // Without a reading there is nothing to draft, so a null LastReading throws.
         var reading = shell.LastReading ?? throw new InvalidOperationException("Chart calculation failed for mail draft.");
@@ -1111,7 +1111,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "今後の方針について教えてください。";
         shell.IntakeThemeText = "総合";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
         var reading = shell.LastReading ?? throw new InvalidOperationException("Chart calculation failed for lecturer kit.");
 
@@ -1205,12 +1205,12 @@ public partial class App : WpfApplication
                 // so each customer's monthly reading stays stable within a month.
                 var seed = ZhouyiSeedFactory.ForMonthly(customer.CustomerId, from.Year, from.Month);
                 var castResult = engine.Cast(new ZhouyiPro.Core.Domain.CastRequest(
-                    ZhouyiPro.Core.Domain.CastMethod.CoinFixed, "", "総合", seed, null));
-                // The monthly reading always uses the AlwaysTreatAs9or6 rule, whatever ruleset is
+                    ZhouyiPro.Core.Domain.CastMethod.Coin, "", "総合", seed, null));
+                // The monthly reading always uses the ZhuXi rule, whatever ruleset is
                 // selected in the shell.
                 var monthlyReading = engine.Derive(
                     new ZhouyiPro.Core.Domain.ReadingSubject(customer.DisplayName, "", "総合"),
-                    castResult, ZhouyiPro.Core.Domain.ChangingLineRuleSet.AlwaysTreatAs9or6);
+                    castResult, ZhouyiPro.Core.Domain.ChangingLineRuleSet.ZhuXi);
                 var monthlyOverview = $"今月の月運：第{monthlyReading.Primary.No}卦「{monthlyReading.Primary.Name}」／{monthlyReading.Primary.Keyword}";
                 letters.Add(new FollowUpLetterInput(
                     customer.CustomerId, customer.DisplayName, monthlyOverview, events,
@@ -1335,7 +1335,7 @@ public partial class App : WpfApplication
         {
             TargetDate = targetDate.ToString("yyyy-MM-dd"),
             AppointmentCount = appointments.Count,
-            MatchedCount = inputs.Count(i => i.MonthlyReading is not null),
+            MatchedCount = inputs.Count(i => i.Reading is not null),
             result.OutputPath,
             result.PageCount,
             result.Message,
@@ -1379,9 +1379,9 @@ public partial class App : WpfApplication
         // the first.
         var template = (templateText ?? "1").Trim() switch
         {
-            "2" => SnsCardTemplateKind.Template2,
-            "3" => SnsCardTemplateKind.Template3,
-            _ => SnsCardTemplateKind.Template1,
+            "2" => SnsCardTemplateKind.WeekIntro,
+            "3" => SnsCardTemplateKind.TrigramKeyword,
+            _ => SnsCardTemplateKind.Today,
         };
         // Portrait accepts "portrait", "tate" or the Japanese word. Everything else is square.
         var size = (sizeText ?? "square").Trim().ToLowerInvariant() switch
@@ -1488,7 +1488,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "転職を考えています。今後の仕事の進め方について教えてください。";
         shell.IntakeThemeText = "仕事・転職";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
         var reading = shell.LastReading ?? throw new InvalidOperationException("Chart calculation failed for text export.");
         // The editor text is used first, then the preview, then an empty string, so a reading with
@@ -1625,10 +1625,10 @@ public partial class App : WpfApplication
                             // regenerating a year's batch recasts the same annual reading.
                             var annualSeed = ZhouyiSeedFactory.ForAnnual(target.CustomerId, year);
                             var annualCast = engine.Cast(new ZhouyiPro.Core.Domain.CastRequest(
-                                ZhouyiPro.Core.Domain.CastMethod.CoinFixed, "", "総合", annualSeed, null));
+                                ZhouyiPro.Core.Domain.CastMethod.Coin, "", "総合", annualSeed, null));
                             var annualReading = engine.Derive(
                                 new ZhouyiPro.Core.Domain.ReadingSubject(target.DisplayName, "", "総合"),
-                                annualCast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.AlwaysTreatAs9or6);
+                                annualCast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.ZhuXi);
                             // Every customer shares the same seasonal contexts, taken from the
                             // shell, because they depend only on the month.
                             var seasonal = shell.SeasonalContextFor(1);
@@ -1645,10 +1645,10 @@ public partial class App : WpfApplication
                             // only on the customer id and today's date.
                             var dailySeed = ZhouyiSeedFactory.ForDaily(target.CustomerId, today);
                             var dailyCast = engine.Cast(new ZhouyiPro.Core.Domain.CastRequest(
-                                ZhouyiPro.Core.Domain.CastMethod.CoinFixed, "", "総合", dailySeed, null));
+                                ZhouyiPro.Core.Domain.CastMethod.Coin, "", "総合", dailySeed, null));
                             var dailyReading = engine.Derive(
                                 new ZhouyiPro.Core.Domain.ReadingSubject(target.DisplayName, "", "総合"),
-                                dailyCast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.AlwaysTreatAs9or6);
+                                dailyCast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.ZhuXi);
                             var label = $"今回：第{dailyReading.Primary.No}卦 {dailyReading.Primary.Name}" +
                                         (dailyReading.HasNoChangingLine ? "（変爻なし）" : $"（変爻 {dailyReading.ChangingLinePositions.Count}本）");
                             // There is no previous reading in batch mode, so hasFrom is false and
@@ -1699,7 +1699,7 @@ public partial class App : WpfApplication
 
     /// <summary>
     /// Builds twelve monthly readings for one customer. Month m uses a seed from the customer id,
-    /// the year and m, a fixed coin cast under the overall theme, and the AlwaysTreatAs9or6 rule.
+    /// the year and m, a fixed coin cast under the overall theme, and the ZhuXi rule.
     /// It does not depend on the shell's state, which lets each batch customer get their own
     /// months.
     /// </summary>
@@ -1710,10 +1710,10 @@ public partial class App : WpfApplication
         {
             var seed = ZhouyiSeedFactory.ForMonthly(customerId, year, month);
             var cast = engine.Cast(new ZhouyiPro.Core.Domain.CastRequest(
-                ZhouyiPro.Core.Domain.CastMethod.CoinFixed, "", "総合", seed, null));
+                ZhouyiPro.Core.Domain.CastMethod.Coin, "", "総合", seed, null));
             var reading = engine.Derive(
                 new ZhouyiPro.Core.Domain.ReadingSubject(displayName, "", "総合"),
-                cast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.AlwaysTreatAs9or6);
+                cast, ZhouyiPro.Core.Domain.ChangingLineRuleSet.ZhuXi);
             points.Add(new MonthlyFortunePoint(month, reading));
         }
         return points;
@@ -1742,7 +1742,7 @@ public partial class App : WpfApplication
         shell.SelectedScreen = key switch
         {
             "diagnostics" or "first-run" => AppScreen.FirstRun,
-            "activation" or "manual-activation" => AppScreen.ManualActivation,
+            "activation" or "manual-activation" => AppScreen.Activation,
             "dashboard" => AppScreen.Dashboard,
             "customers" or "customer" => AppScreen.Customers,
             "intake" => AppScreen.Intake,
@@ -1754,19 +1754,19 @@ public partial class App : WpfApplication
             "group" => AppScreen.Group,
             "editor" or "reading-editor" => AppScreen.Editor,
             "pdf" => AppScreen.Pdf,
-            "studio" or "report-studio" => AppScreen.Studio,
+            "studio" or "report-studio" => AppScreen.ReportStudio,
             "practice" or "appointments" => AppScreen.Practice,
             "dictionary" or "encyclopedia" => AppScreen.Dictionary,
-            "library" or "library-viewer" => AppScreen.Library,
+            "library" or "library-viewer" => AppScreen.LibraryViewer,
             "daily" or "today" or "daily-hexagram" => AppScreen.DailyHexagram,
-            "cockpit" or "live-cockpit" => AppScreen.Cockpit,
+            "cockpit" or "live-cockpit" => AppScreen.LiveCockpit,
             "mail-reading-pack" or "mail" or "mailreadingpack" => AppScreen.MailReadingPack,
             "presentation-mode" or "presentation" or "presentationmode" => AppScreen.PresentationMode,
-            "tools" => AppScreen.Toolbox,
+            "tools" => AppScreen.Tools,
             "rulesetsettings" or "ruleset-settings" => AppScreen.RulesetSettings,
-            "master-data" or "master" => AppScreen.MasterData,
+            "master-data" or "master" => AppScreen.Master,
             "settings" => AppScreen.Settings,
-            "assistant" or "social" or "sns" or "ai-assistant" or "chat" or "ai" => AppScreen.Assistant,
+            "assistant" or "social" or "sns" or "ai-assistant" or "chat" or "ai" => AppScreen.Ai,
             _ => AppScreen.Chart,
         };
     }
@@ -1782,7 +1782,7 @@ public partial class App : WpfApplication
         shell.IsActivated = true;
         shell.IntakeDisplayName = "サンプル 花子";
         shell.IntakeThemeText = "総合";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
 
         var sw = Stopwatch.StartNew();
@@ -1818,7 +1818,7 @@ public partial class App : WpfApplication
         // whether any of them reach the public draft.
         shell.IntakeQuestion = "転職するかどうか、山田花子個人の秘密の悩みについて教えてください。";
         shell.IntakeThemeText = "仕事・転職";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
 
         var sw = Stopwatch.StartNew();
@@ -1866,7 +1866,7 @@ public partial class App : WpfApplication
         shell.IntakeQuestion = "今の仕事の進め方について、どうすればよいでしょうか。";
         shell.IntakeThemeText = "仕事・転職";
         shell.SelectedRulesetId = "STANDARD_COIN";
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
 
         // 同じシードで2回立てて、結果が一致するかを確かめる。
         shell.RecomputeReadingWithSeed(20260614L);
@@ -1915,7 +1915,7 @@ public partial class App : WpfApplication
 
         // The coin method and seed are restored so the fortune and compatibility checks use the
         // same reading as before.
-        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+        shell.SelectedCastMethodLabel = ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
         shell.RecomputeReadingWithSeed(20260614L);
 
         shell.ComputeAnnualFortuneCommand.Execute(null);
@@ -2068,7 +2068,7 @@ public partial class App : WpfApplication
             var isLocked = shell.IsLocked;
             var navEnabled = shell.IsNavigationEnabled;
             var restricts = trialCount == 4;
-            var resetsMethod = shell.SelectedCastMethodLabel == ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.CoinFixed);
+            var resetsMethod = shell.SelectedCastMethodLabel == ZhouyiCodes.Label(ZhouyiPro.Core.Domain.CastMethod.Coin);
 
             // 登録状態へ戻したら全画面のメニューへ戻るか。
             shell.IsActivated = true;

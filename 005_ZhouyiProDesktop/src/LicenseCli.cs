@@ -40,7 +40,7 @@ internal static class LicenseCli
         Log($"秘密鍵を書き出しました（販売者のみ保管・配布禁止）: {privatePath}");
         Log($"公開鍵を書き出しました（アプリへ埋め込む）: {publicPath}");
         Log("");
-        Log("=== 公開鍵PEM（ZhouyiLicensing.PublicKeyPem へ貼り付け）===");
+        Log("=== 公開鍵PEM（ZhouyiAppPlatform.LicensePublicKeyPem へ貼り付け）===");
         Log(publicPem);
     }
 

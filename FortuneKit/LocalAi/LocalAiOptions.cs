@@ -25,7 +25,7 @@ public sealed record LocalAiOptions(
     }
 
     /// <summary>AI is off when the disable variable holds any value other than blank, "0" or "false".</summary>
-    internal bool IsDisabled()
+    public bool IsDisabled()
     {
         string? value = Environment.GetEnvironmentVariable(DisableEnvironmentVariable)?.Trim();
         return !string.IsNullOrEmpty(value) && value != "0" && !value.Equals("false", StringComparison.OrdinalIgnoreCase);
