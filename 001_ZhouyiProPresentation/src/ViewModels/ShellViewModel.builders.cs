@@ -29,6 +29,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // Clearing before the null check means stale rows from an earlier reading disappear even
         // when there is no reading to show.
         FiveHexagrams.Clear(); PrimaryLineTexts.Clear(); LinePositionRows.Clear();
+        // The trigram details are computed from LastReading, so their bindings are told to read again.
+        OnPropertyChanged(nameof(UpperTrigramDetail));
+        OnPropertyChanged(nameof(LowerTrigramDetail));
         if (LastReading is null)
         {
             // Chained assignment empties all three diagram strings at once.
