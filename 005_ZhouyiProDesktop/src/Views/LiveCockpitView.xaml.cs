@@ -1,14 +1,21 @@
 /*
- * Code-behind for the live reading cockpit screen; it only loads its XAML.
+ * Code-behind for the live reading cockpit screen: it loads its XAML and, once a second, has the view model
+ * refresh the elapsed-time label of the session timer.
  */
 using System.Windows.Controls;
+using System.Windows.Threading;
+using ZhouyiPro.Presentation.ViewModels;
 
 namespace ZhouyiPro.Desktop.Views;
 
 public partial class LiveCockpitView : UserControl
 {
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
+
     public LiveCockpitView()
     {
         InitializeComponent();
+        _timer.Tick += (_, _) => (DataContext as ShellViewModel)?.LiveCockpit.Tick();
+        _timer.Start();
     }
 }
