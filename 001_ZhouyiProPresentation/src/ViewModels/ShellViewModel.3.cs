@@ -236,7 +236,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         "summary" => ReportExportKind.Summary,
         "detail" or "hexagram-detail" => ReportExportKind.HexagramDetail,
-        "compatibility" => ReportExportKind.Compatibility,
+        "compatibility" or "相性" => ReportExportKind.Compatibility,
         "premium" or "complete" or "完全" or "full" => ReportExportKind.Complete,
         _ => ReportExportKind.Standard,
     };
