@@ -86,15 +86,9 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         var name = _reading.Subject.DisplayName;
         var category = SelectedCategory.Label;
         string Fill(string s) => (s ?? "").Replace("{customerName}", name).Replace("{category}", category);
-        try
-        {
-            var result = _exporter.Export(new MailReadingPdfRequest(name, category, TargetChars, DraftText,
-                Fill(Greeting), Fill(Closing), Fill(Disclaimer), OutputFolder, _profileStore.Load()));
-            StatusMessage = result.Message + "\n" + result.OutputPath;
-        }
-        catch (Exception ex)
-        {
-            StatusMessage = "PDF作成でエラーが発生しました: " + ex.Message;
-        }
+        // The exporter reports a failure in its message (with an empty path) instead of throwing.
+        var result = _exporter.Export(new MailReadingPdfRequest(name, category, TargetChars, DraftText,
+            Fill(Greeting), Fill(Closing), Fill(Disclaimer), OutputFolder, _profileStore.Load()));
+        StatusMessage = result.Message + "\n" + result.OutputPath;
     }
 }

@@ -18,13 +18,17 @@ public sealed class PdfExporterTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>Checks the written file and returns its text, read back with a PDF reader.</summary>
-    internal static string ReadPdf(string path, int pageCount)
+    /// <summary>Checks the written file (and its page count, when given) and returns its text, read back with a PDF reader.</summary>
+    internal static string ReadPdf(string path, int? pageCount = null)
     {
         Assert.True(File.Exists(path));
         using var document = PdfDocument.Open(path);
         Assert.Equal(document.NumberOfPages, PdfPageCounter.Count(path));
-        Assert.Equal(pageCount, document.NumberOfPages);
+        if (pageCount is not null)
+        {
+            Assert.Equal(pageCount, document.NumberOfPages);
+        }
+
         return string.Concat(document.GetPages().Select(p => p.Text)).Normalize(System.Text.NormalizationForm.FormKC);
     }
 
@@ -47,8 +51,7 @@ public sealed class PdfExporterTests : IDisposable
     {
         var result = await new ExportPdfReportUseCase(new ZhouyiPdfReportExporter()).ExecuteAsync(ReadingRequest(kind));
 
-        using var document = PdfDocument.Open(result.OutputPath);
-        var text = ReadPdf(result.OutputPath, document.NumberOfPages);
+        var text = ReadPdf(result.OutputPath);
         Assert.Equal(new FileInfo(result.OutputPath).Length, result.SizeBytes);
         Assert.Contains("サンプル", text);
         Assert.Contains("地天泰", text);
@@ -69,8 +72,7 @@ public sealed class PdfExporterTests : IDisposable
 
         var result = await new ZhouyiPdfReportExporter().ExportAsync(request);
 
-        using var document = PdfDocument.Open(result.OutputPath);
-        var text = ReadPdf(result.OutputPath, document.NumberOfPages);
+        var text = ReadPdf(result.OutputPath);
         Assert.Contains("坤為地", text);
         Assert.Contains("体験版", text);
     }

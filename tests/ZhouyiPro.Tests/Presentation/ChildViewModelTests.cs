@@ -95,7 +95,7 @@ public sealed class ChildViewModelTests : IDisposable
         pack.ExportPdfCommand.Execute(null);
         var pdf = Assert.Single(Directory.GetFiles(_factory.P("mail"), "*.pdf"));
         Assert.Contains(pdf, pack.StatusMessage);
-        var text = Pdf.PdfExporterTests.ReadPdf(pdf, FortuneKit.Pdf.PdfPageCounter.Count(pdf));
+        var text = Pdf.PdfExporterTests.ReadPdf(pdf);
         Assert.Contains("サンプル花子様(総合)", text.Replace(" ", ""));
     }
 

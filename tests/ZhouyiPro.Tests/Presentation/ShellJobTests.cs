@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using UglyToad.PdfPig;
 using ZhouyiPro.Core.Domain;
 using ZhouyiPro.Presentation.Navigation;
 using ZhouyiPro.Presentation.ViewModels;
@@ -228,11 +227,7 @@ public sealed class ShellJobTests : IDisposable
         Assert.Contains(folder, shell.PdfStatusMessage);
         await shell.ExportPdfReportCommand.ExecuteAsync("detail");
         var detail = Directory.GetFiles(folder, "*.pdf").Single(f => f.Contains("卦象詳解"));
-        using (var pdf = PdfDocument.Open(detail))
-        {
-            var text = string.Concat(pdf.GetPages().Select(p => p.Text)).Normalize(System.Text.NormalizationForm.FormKC);
-            Assert.Contains("六爻全爻辞", text);
-        }
+        Assert.Contains("六爻全爻辞", Pdf.PdfExporterTests.ReadPdf(detail));
         await shell.ExportPdfReportCommand.ExecuteAsync("compatibility");
         Assert.Contains("相性を計算してから", shell.PdfStatusMessage);
         shell.IntakeDisplayName = "サンプル 太郎";
