@@ -1191,6 +1191,7 @@ public partial class App : WpfApplication
         var engine = provider.GetRequiredService<IZhouyiEngine>();
         var storedTemplates = provider.GetRequiredService<IMailTemplateStore>().Load();
         var letters = new List<FollowUpLetterInput>();
+        var failedNames = new List<string>();
         foreach (var customer in withBirthDate)
         {
             try
@@ -1217,14 +1218,16 @@ public partial class App : WpfApplication
                     Fill(storedTemplates.Greeting, customer.DisplayName),
                     Fill(storedTemplates.Closing, customer.DisplayName)));
             }
-            catch
+            catch (Exception ex)
             {
-                // 1名の計算・出力失敗で全体を止めない。
+                // 1名の計算・出力失敗で全体を止めない（失敗した顧客は記録する）。
+                failedNames.Add(customer.DisplayName);
+                Console.Error.WriteLine($"{customer.DisplayName}: {ex.Message}");
             }
         }
 
         // The dashboard JSON is written before the PDF is attempted. It holds the counts, skipped
-        // names, events grouped by kind and every letter.
+        // and failed names, events grouped by kind and every letter.
         var json = JsonSerializer.Serialize(new
         {
             Today = from.ToString("yyyy-MM-dd"),
@@ -1233,6 +1236,7 @@ public partial class App : WpfApplication
             CustomerCount = customers.Count,
             SkippedCustomerCount = noBirthDateNames.Count,
             SkippedCustomerNames = noBirthDateNames,
+            FailedCustomerNames = failedNames,
             FollowUpTargetCount = letters.Count,
             EventCount = letters.Sum(l => l.Events.Count),
             ByKind = letters.SelectMany(l => l.Events).GroupBy(ev => ev.Kind).ToDictionary(g => g.Key, g => g.Count()),
@@ -1254,7 +1258,7 @@ public partial class App : WpfApplication
             System.Text.Encoding.UTF8);
         if (!string.IsNullOrEmpty(pdf.OutputPath))
         {
-            return true;
+            return failedNames.Count == 0;
         }
         Console.Error.WriteLine(pdf.Message);
         return false;
@@ -1636,6 +1640,7 @@ public partial class App : WpfApplication
                             var seasonalCalendar = Enumerable.Range(1, 12).Select(shell.SeasonalContextFor).ToList();
                             var result = techoExporter.Export(new KaiunTechoPdfRequest(
                                 target.DisplayName, year, annualReading, seasonal, monthlyPoints, seasonalCalendar, targetDir, profile));
+                            ThrowIfNotWritten(result.OutputPath, result.Message);
                             successLines.Add(new { target.CustomerId, target.DisplayName, Kind = "techo", result.OutputPath, result.PageCount });
                             break;
                         }
@@ -1655,8 +1660,7 @@ public partial class App : WpfApplication
                             // the from and to dates are both today.
                             var result = diffExporter.Export(new DiffReportPdfRequest(
                                 target.DisplayName, "総合", today, today, false, null, dailyReading, null, label, targetDir, profile));
-                            // Generated lists every export that returned, with whatever OutputPath
-                            // it reported. Only exceptions go to the error list.
+                            ThrowIfNotWritten(result.OutputPath, result.Message);
                             successLines.Add(new { target.CustomerId, target.DisplayName, Kind = "diff", result.OutputPath, result.PageCount });
                             break;
                         }
@@ -1666,6 +1670,7 @@ public partial class App : WpfApplication
                             var seasonalCalendar = Enumerable.Range(1, 12).Select(shell.SeasonalContextFor).ToList();
                             var result = monthlyExporter.Export(new MonthlyDeepReportPdfRequest(
                                 target.DisplayName, year, monthlyPoints, seasonalCalendar, targetDir, profile));
+                            ThrowIfNotWritten(result.OutputPath, result.Message);
                             successLines.Add(new { target.CustomerId, target.DisplayName, Kind = "monthly", result.OutputPath, result.PageCount });
                             break;
                         }
@@ -1728,6 +1733,15 @@ public partial class App : WpfApplication
         // Each invalid character becomes a split point, and the pieces are rejoined with "_". For
         // example, "A/B:C" gives "A_B_C", and two invalid characters in a row give "__".
         return string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
+    }
+
+    /// <summary>一括量産で、ファイルを書かずに戻った出力を失敗として理由付きで記録させる。</summary>
+    private static void ThrowIfNotWritten(string outputPath, string message)
+    {
+        if (string.IsNullOrEmpty(outputPath))
+        {
+            throw new InvalidOperationException(message);
+        }
     }
 
     private static void ApplyScreen(ShellViewModel shell, string screen, bool allowUnlock)

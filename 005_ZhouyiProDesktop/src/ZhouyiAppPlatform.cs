@@ -11,6 +11,7 @@ using System.Text;
 using FortuneKit.Data.Sqlite;
 using FortuneKit.LocalAi;
 using FortuneKit.Security;
+using Microsoft.Data.Sqlite;
 
 namespace ZhouyiPro.Desktop;
 
@@ -68,6 +69,7 @@ internal static class ZhouyiAppPlatform
     public static string ReportLayoutPath => Path.Combine(LocalAppDataRoot, "report-layout.json");
     public static string CockpitNoteStorePath => Path.Combine(LocalAppDataRoot, "cockpit-notes.json");
     public static string MailTemplatesPath => Path.Combine(LocalAppDataRoot, "mail-templates.json");
+    public static string DatabaseKeyPath => Path.Combine(LocalAppDataRoot, "database-key.bin");
 
     public static SqliteDataOptions CreateDataOptions()
     {
@@ -77,17 +79,53 @@ internal static class ZhouyiAppPlatform
         string databasePath = Path.Combine(string.IsNullOrWhiteSpace(explicitDir) ? Path.Combine(LocalAppDataRoot, "Data") : explicitDir.Trim(), "zhouyi-pro.db");
         string? configuredKey = Environment.GetEnvironmentVariable("ZHOUYI_PRO_DB_KEY");
         // A non-blank ZHOUYI_PRO_DB_KEY is used as given after trimming; otherwise the key is
-        // derived from the current account and machine.
-        string key = string.IsNullOrWhiteSpace(configuredKey) ? DeriveLocalDevelopmentKey() : configuredKey.Trim();
+        // the random one kept for this install.
+        string key = string.IsNullOrWhiteSpace(configuredKey) ? LoadOrCreateLocalKey(databasePath) : configuredKey.Trim();
         return new SqliteDataOptions(databasePath, key);
+    }
+
+    /// <summary>
+    /// The key is made once from random bytes and kept in DatabaseKeyPath, encrypted by DPAPI for
+    /// the current Windows account, so the database file alone does not give it away. A database
+    /// made under the former key (derived from the account and machine names) is re-encrypted
+    /// with the new key once; where that fails, it stays on the former key until the next start.
+    /// </summary>
+    private static string LoadOrCreateLocalKey(string databasePath)
+    {
+        if (File.Exists(DatabaseKeyPath))
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DatabaseKeyPath), null, DataProtectionScope.CurrentUser));
+        }
+        string key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        Directory.CreateDirectory(LocalAppDataRoot);
+        File.WriteAllBytes(DatabaseKeyPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(key), null, DataProtectionScope.CurrentUser));
+        if (File.Exists(databasePath))
+        {
+            try
+            {
+                using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Password = DeriveLocalDevelopmentKey(), Pooling = false }.ToString());
+                connection.Open();
+                using var quote = connection.CreateCommand();
+                quote.CommandText = "SELECT quote($key)";
+                quote.Parameters.AddWithValue("$key", key);
+                using var rekey = connection.CreateCommand();
+                rekey.CommandText = $"PRAGMA rekey = {quote.ExecuteScalar()}";
+                rekey.ExecuteNonQuery();
+            }
+            catch (SqliteException)
+            {
+                File.Delete(DatabaseKeyPath);
+                return DeriveLocalDevelopmentKey();
+            }
+        }
+        return key;
     }
 
     private static string DeriveLocalDevelopmentKey()
     {
         string material = $"{Environment.UserName}|{Environment.MachineName}|{nameof(ZhouyiPro)}";
-        // SHA-256 over "user|machine|ZhouyiPro" gives a 64-character uppercase hex string; the
-        // same user on the same machine always gets the same key, while another account or PC
-        // derives a different one unless the environment key is set.
+        // SHA-256 over "user|machine|ZhouyiPro" gives a 64-character uppercase hex string: the key
+        // of databases made before the kept random key, used only until they are re-encrypted.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material)));
     }
 

@@ -2,7 +2,7 @@
  * Writes and restores password-protected backups of the database file.
  * The service knows only the database's path, not its key, so the backup holds the database file
  * as it lies on disk (still encrypted with the database key): a restore brings it back for the
- * same database key (the same account and PC, or the same configured key). The snapshot is read
+ * same database key (the same install's kept key, or the same configured key). The snapshot is read
  * after the connection pools are emptied, when no write is under way; the application writes in
  * short transactions. File layout: magic | salt (16) | nonce (12) | tag (16) | ciphertext, with
  * AES-256-GCM keyed by PBKDF2-SHA256 of the password; the magic and label are authenticated too.
