@@ -284,10 +284,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         try
         {
             // If the engine throws, nothing is applied and the screen stays where it is; only on
-            // success does the view switch to the chart.
+            // success does the view switch to the chart. The status is set first so that a failed
+            // session save can replace it.
             var cast = _engine.Cast(request);
-            ApplyCastResult(cast, displayName, question, theme, true);
             StatusMessage = "立筮を実行しました。";
+            ApplyCastResult(cast, displayName, question, theme, true);
             SelectedScreen = AppScreen.Chart;
         }
         catch (Exception ex)
@@ -329,8 +330,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // session.
             ApplyCastResult(cast, displayName, IntakeQuestion ?? "", IntakeThemeText, false);
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "立筮でエラーが発生しました: " + ex.Message;
         }
     }
 
@@ -356,8 +358,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 // The session stores the generated text without the trial footer.
                 SaveReadingSession(reading, cast, text);
             }
-            catch
+            catch (Exception ex)
             {
+                StatusMessage = "鑑定履歴の保存に失敗しました: " + ex.Message;
             }
         }
 

@@ -175,8 +175,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task RefreshPreviewAsync(string? kind = null)
     {
-        // A second call while a render is in progress does nothing, which also stops theme changes
-        // from starting overlapping renders.
+        // A second call while a render is in progress does nothing, so renders never overlap; a
+        // theme change made meanwhile is redrawn when this one ends.
         if (IsPreviewBusy)
         {
             return;
@@ -214,6 +214,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         {
             // Cleared in finally so a failed render does not leave the busy guard set for good.
             IsPreviewBusy = false;
+            if (_redrawPreviewWhenDone)
+            {
+                _redrawPreviewWhenDone = false;
+                _ = RefreshPreviewAsync(_previewKind);
+            }
         }
     }
 
@@ -221,8 +226,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     protected override void OnDesignThemeChanged()
     {
         // A redraw happens only when a preview has already been shown or is being made; the call
-        // is not awaited.
-        if (PreviewPages.Count > 0 || IsPreviewBusy)
+        // is not awaited. A render under way would drop it, so it redraws once more when it ends.
+        if (IsPreviewBusy)
+        {
+            _redrawPreviewWhenDone = true;
+        }
+        else if (PreviewPages.Count > 0)
         {
             _ = RefreshPreviewAsync(_previewKind);
         }
@@ -478,9 +487,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 GroupMembers.Add(new SelectableMember(item));
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // データベース未初期化時は顧客一覧を空のままにする
+            // データベース未初期化時は顧客一覧を空のままにし、その旨を表示する
+            StatusMessage = "顧客一覧の読み込みに失敗しました: " + ex.Message;
         }
     }
 
@@ -687,8 +697,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     row.ReadingText));
             }
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "鑑定履歴の読み込みに失敗しました: " + ex.Message;
         }
     }
 }

@@ -149,8 +149,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
             RefreshRevenue();
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = "予約一覧の読み込みに失敗しました: " + ex.Message;
+            RefreshRevenue();
         }
     }
 

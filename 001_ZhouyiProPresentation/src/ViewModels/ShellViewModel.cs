@@ -162,6 +162,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>印刷プレビューの種類。</summary>
     private string _previewKind = "standard";
+    private bool _redrawPreviewWhenDone;
 
     /// <summary>
     /// These three SVG markup strings stay empty until a chart is rendered, so views bound to them

@@ -193,6 +193,13 @@ public sealed class ShellJobTests : IDisposable
         Assert.Empty(reopened.Customers);
         Assert.False(reopened.DeleteSelectedCustomerCommand.CanExecute(null));
         Assert.Empty(_factory.Create().Customers);
+
+        // A session that cannot be stored (the database cannot be opened) is reported, not passed off as saved.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.Delete(_factory.P("Data/zhouyi-pro.db"));
+        Directory.CreateDirectory(_factory.P("Data/zhouyi-pro.db"));
+        shell.ExecuteCastCommand.Execute(null);
+        Assert.Contains("保存に失敗", shell.StatusMessage);
     }
 
     [Fact]
