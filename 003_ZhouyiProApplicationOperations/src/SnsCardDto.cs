@@ -73,7 +73,7 @@ public sealed record SnsCardExportResult(
 /// <summary>
 /// SNS投稿画像の出力ファイル名生成（純粋・決定論）。
 /// 命名規約は <c>sns_{templateSlug}_{yyyyMMdd}_{sizeSlug}_{themeSlug}.png</c>。
-/// テンプレート slug: <c>today-hexagram</c> / <c>week-intro</c> / <c>trigram-keyword</c>。
+/// テンプレート slug: <c>today-hexagram</c> / <c>week-intro</c> / <c>trigram-keyword</c> / <c>advanced</c>。
 /// サイズ slug: <c>square</c> / <c>portrait</c>。
 /// テーマ slug: <c>white</c> / <c>navy</c> / <c>kinari</c>。
 /// </summary>
@@ -86,12 +86,12 @@ public static class SnsCardFileNaming
     /// </example>
     public static string BuildFileName(SnsCardTemplateKind template, DateOnly date, SnsCardSizeKind size, SnsCardColorThemeKind colorTheme)
     {
-        // Today and Advanced both fall to the default arm. Cards for those two templates with the
-        // same date, size and theme therefore get the same file name.
+        // Today and any undefined value fall to the default arm.
         var templateSlug = template switch
         {
             SnsCardTemplateKind.WeekIntro => "week-intro",
             SnsCardTemplateKind.TrigramKeyword => "trigram-keyword",
+            SnsCardTemplateKind.Advanced => "advanced",
             _ => "today-hexagram",
         };
 

@@ -36,7 +36,7 @@ public class DailyAndSnsTests
 
         Assert.Equal("sns_week-intro_20260614_portrait_navy.png",
             SnsCardFileNaming.BuildFileName(SnsCardTemplateKind.WeekIntro, date, SnsCardSizeKind.Portrait, SnsCardColorThemeKind.Navy));
-        Assert.Equal("sns_today-hexagram_20260614_square_white.png",
+        Assert.Equal("sns_advanced_20260614_square_white.png",
             SnsCardFileNaming.BuildFileName(SnsCardTemplateKind.Advanced, date, SnsCardSizeKind.Square, SnsCardColorThemeKind.White));
     }
 }
