@@ -18,7 +18,7 @@ public static class ZhouyiSeedFactory
 {
     // .NETランタイム間で食い違いが起き得る組込みHashCodeを避け、
     // FNV-1a方式で自前実装する。
-    private const ulong FnvOffsetBasis = 1469598103934665603;
+    private const ulong FnvOffsetBasis = 14695981039346656037;
     private const ulong FnvPrime = 1099511628211;
 
     /// <summary>年次レポート用seed。</summary>
