@@ -20,9 +20,9 @@ using ZhouyiPro.Text.Library;
 namespace ZhouyiPro.Presentation.ViewModels;
 
 /// <summary>
-/// 今日の一卦のViewModel（プロプレミアム専用機能・計画書6.1）。
+/// 今日の一卦のViewModel（プロプレミアム専用機能）。
 /// 「今日の一卦」は<see cref="DailyHexagramService"/>により日付だけをシードに決定的に立筮するため、
-/// 氏名・生年月日を入れても絶対に反映されないこと（計画書6.1）を画面上にも常時表示する。
+/// 氏名・生年月日を入れても絶対に反映されないことを画面上にも常時表示する。
 /// 任意日付では閲覧日による恣意的な引き直しを防ぐため、入力した日付のみを使う。
 /// </summary>
 public sealed partial class DailyHexagramViewModel : ObservableObject
@@ -62,7 +62,7 @@ public sealed partial class DailyHexagramViewModel : ObservableObject
     /// <summary>故事・成語の解説文全文を表示する機能のフラグ。</summary>
     public bool LibraryEnabled => PremiumReadingLibrary.Enabled;
 
-    /// <summary>日付本位のシードであること・入力日付を変えても変わらないことの明示（計画書6.1）。</summary>
+    /// <summary>日付本位のシードであること・入力日付を変えても変わらないことの明示。</summary>
     public string ReproducibilityNotice =>
         "「今日の一卦」は日付だけをもとにしたシードで三枚銅貨法の立筮を行います。氏名や生年月日は" +
         "使わないため、同じ日付であれば、いつ・誰が開いても必ず同じ卦が表示されます（引き直しはできません）。";

@@ -229,7 +229,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public ObservableCollection<CompatibilityThemeRow> CompatibilityThemes { get; } = new();
     public ObservableCollection<RulesetAxisRow> RulesetComparisonRows { get; } = new();
 
-    // ── 相性鑑定（占術PoC基本相性筮移植）──
+    // ── 相性鑑定 ──
     [ObservableProperty] private CustomerListItem? _selectedCompatibilityCustomerB;
     [ObservableProperty] private string _compatibilitySummary = "ご本人＝鑑定入力、相手を顧客から選び「相性鑑定」を押してください。";
     [ObservableProperty] private string _groupSummary = "メンバーを2名以上選び「グループ相性を計算」を押してください。";
