@@ -187,17 +187,17 @@ public sealed partial class DictionaryViewModel : ObservableObject
         var hexagram = _master.GetHexagram(SelectedEntry.No);
         foreach (var line in _master.GetLineTexts(SelectedEntry.No).OrderBy(l => l.LinePosition))
         {
-            var isVariable = line.LinePosition == 7;
+            var isSpecial = line.LinePosition == 7;
             // Position 7 is the extra line: hexagram No.1 labels it 用九 and draws it yang, every
             // other hexagram labels it 用六 and draws it yin; positions 1-6 take their yang flag
             // from the hexagram itself.
-            var positionLabel = isVariable ? (hexagram.No == 1 ? "用九" : "用六") : PositionLabelOf(line.LinePosition);
-            var isYang = isVariable ? hexagram.No == 1 : hexagram.IsYang(line.LinePosition);
+            var positionLabel = isSpecial ? (hexagram.No == 1 ? "用九" : "用六") : PositionLabelOf(line.LinePosition);
+            var isYang = isSpecial ? hexagram.No == 1 : hexagram.IsYang(line.LinePosition);
             SelectedEntryLineTexts.Add(new LineTextRow(
                 line.LinePosition,
                 positionLabel,
                 isYang,
-                isVariable,
+                isSpecial,
                 false,
                 line.Original,
                 line.Yomikudashi,

@@ -62,7 +62,7 @@ public static class HexagramSvgBuilder
             (reading.Inverted, "ソウカ", false, false)
         };
 
-        IReadOnlyList<int> cLines = reading.ChangingLinePositions;
+        IReadOnlyList<int> changingLines = reading.ChangingLinePositions;
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(totalW)} {F(totalH)}' font-family='serif'>");
@@ -86,7 +86,7 @@ public static class HexagramSvgBuilder
             {
                 int rowIndex = 6 - pos;
                 double rowY = 66 + (rowIndex * 19.5);
-                bool changing = cLines.Contains(pos) && (isPrimary || isTransformed);
+                bool changing = changingLines.Contains(pos) && (isPrimary || isTransformed);
 
                 string rowFill = changing ? Soft : "#FFFFFF";
                 // The background rectangle is appended before the bar so the shading stays behind
@@ -109,7 +109,7 @@ public static class HexagramSvgBuilder
                 }
 
                 // 本卦の変爻行には印を付す。
-                if (isPrimary && cLines.Contains(pos))
+                if (isPrimary && changingLines.Contains(pos))
                 {
                     // A mark is drawn only for OldYang or OldYin. A changing position that holds
                     // any other value gets shading but no mark.

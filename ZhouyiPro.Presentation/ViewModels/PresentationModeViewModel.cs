@@ -98,9 +98,9 @@ public sealed partial class PresentationModeViewModel : ObservableObject
         _readingText = readingText ?? "";
         // Only the first section whose heading contains this text is shown. The null fallbacks
         // below turn a missing heading or body into empty text.
-        var (theme1Heading, theme1Body) = ReadingTextSections.Split(_readingText).FirstOrDefault(s => s.Heading.Contains("テーマ別の深掘り", StringComparison.Ordinal));
-        ThemeReadingHeading = theme1Heading ?? "";
-        ThemeReadingBody = theme1Body ?? "";
+        var (themeHeading, themeBody) = ReadingTextSections.Split(_readingText).FirstOrDefault(s => s.Heading.Contains("テーマ別の深掘り", StringComparison.Ordinal));
+        ThemeReadingHeading = themeHeading ?? "";
+        ThemeReadingBody = themeBody ?? "";
 
         // This must follow the _readingText assignment, because RefreshScript splits that field.
         RefreshScript();

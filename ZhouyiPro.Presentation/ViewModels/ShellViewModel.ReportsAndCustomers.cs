@@ -550,7 +550,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             null,
             GenderLabel(gender),
             "未実行");
-        var dbSaved = false;
+        var saveFailed = false;
         try
         {
             // UI表示用の仮IDは実IDへ差し替える。
@@ -562,9 +562,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
         catch (Exception ex)
         {
-            // dbSaved turns true only when the create call throws; it then holds back the success
+            // saveFailed turns true only when the create call throws; it then holds back the success
             // message so the failure message stays on screen.
-            dbSaved = true;
+            saveFailed = true;
             StatusMessage = "DB保存に失敗したため一覧のみへ追加しました: " + ex.Message;
         }
         // Insertion at index 0 in both lists keeps the main list and the group picker in the same
@@ -572,7 +572,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         Customers.Insert(0, item); // 最新登録を先頭に
         GroupMembers.Insert(0, new SelectableMember(item));
         SelectedCustomer = item;
-        if (!dbSaved)
+        if (!saveFailed)
         {
             StatusMessage = $"顧客「{item.DisplayName}」を登録しました。";
         }
