@@ -113,8 +113,7 @@ public static class HexagramSvgBuilder
                 {
                     // A mark is drawn only for OldYang or OldYin. A changing position that holds
                     // any other value gets shading but no mark.
-                    var cast = reading.Cast;
-                    LineValue v = cast.Lines[pos - 1]; // 爻位 1..6 を添字 0..5 に対応させる。
+                    LineValue v = reading.Cast.Lines[pos - 1]; // 爻位 1..6 を添字 0..5 に対応させる。
 
                     // 爻棒の右側に印（金の丸＝老陽、バツ＝老陰）を描く。
                     double tx = colX + 96 + 10;
@@ -254,13 +253,12 @@ public static class HexagramSvgBuilder
         }
 
         // 凡例（接続線の意味）。
-        double legendBase = legendY;
         // The legend samples copy the connector styles: solid Navy for matching polarity, and
         // dashed Line for differing polarity.
-        sb.Append($"<line x1='{F(14)}' y1='{F(legendBase - 3)}' x2='{F(40)}' y2='{F(legendBase - 3)}' stroke='{Navy}' stroke-width='1.6'/>");
-        sb.Append($"<text x='{F(46)}' y='{F(legendBase)}' font-size='9.5' fill='{Ink}'>陰陽が一致</text>");
-        sb.Append($"<line x1='{F(14 + 150)}' y1='{F(legendBase - 3)}' x2='{F(14 + 150 + 26)}' y2='{F(legendBase - 3)}' stroke='{Line}' stroke-width='1.3' stroke-dasharray='3,3'/>");
-        sb.Append($"<text x='{F(14 + 150 + 32)}' y='{F(legendBase)}' font-size='9.5' fill='{Ink}'>陰陽が異なる</text>");
+        sb.Append($"<line x1='{F(14)}' y1='{F(legendY - 3)}' x2='{F(40)}' y2='{F(legendY - 3)}' stroke='{Navy}' stroke-width='1.6'/>");
+        sb.Append($"<text x='{F(46)}' y='{F(legendY)}' font-size='9.5' fill='{Ink}'>陰陽が一致</text>");
+        sb.Append($"<line x1='{F(14 + 150)}' y1='{F(legendY - 3)}' x2='{F(14 + 150 + 26)}' y2='{F(legendY - 3)}' stroke='{Line}' stroke-width='1.3' stroke-dasharray='3,3'/>");
+        sb.Append($"<text x='{F(14 + 150 + 32)}' y='{F(legendY)}' font-size='9.5' fill='{Ink}'>陰陽が異なる</text>");
         sb.Append($"<text x='{F(14)}' y='{F(totalH - 8)}' font-size='8.5' fill='{Ink}'>※ 本図は本製品独自の可視化であり、特定流派固有の図法ではありません。</text>");
 
         sb.Append("</svg>");
@@ -285,8 +283,7 @@ public static class HexagramSvgBuilder
         sb.Append($"<text x='{F(16)}' y='24' font-size='14' font-weight='bold' fill='{Navy}'>爻位論（第{reading.Primary.No}卦）</text>");
         sb.Append($"<text x='{F(16)}' y='40' font-size='9.5' fill='{Ink}'>陰陽・得位失位・中（二爻五爻）・応（初四／二五／三上）・比（隣接爻）</text>");
 
-        double bk = rowBase;
-        sb.Append($"<line x1='{F(16)}' y1='{F(bk)}' x2='{F(w - 16)}' y2='{F(bk)}' stroke='{Line}' stroke-width='1'/>");
+        sb.Append($"<line x1='{F(16)}' y1='{F(rowBase)}' x2='{F(w - 16)}' y2='{F(rowBase)}' stroke='{Line}' stroke-width='1'/>");
 
         // 行は上爻(6) から 初爻(1) の順で、卦図の見た目に合わせて並べる。
         var sorted = analysis.Lines.OrderByDescending(l => l.Position).ToList();
