@@ -197,14 +197,13 @@ internal static class ReadingMaster
 
     /// <summary>
     /// Builds three lines: the original, the yomikudashi, then the commentary (or the gist when
-    /// commentary is blank). Verdicts are appended in parentheses only when there are any, and the
-    /// cast selects the IEnumerable&lt;string&gt; overload of Join.
+    /// commentary is blank). Verdicts are appended in parentheses only when there are any.
     /// </summary>
     public static string LineTextBody(LineText line)
     {
         string body = string.IsNullOrWhiteSpace(line.Commentary) ? line.Gist : line.Commentary;
         string verdicts = line.Verdicts.Count > 0
-            ? "（伝統的評語：" + string.Join("・", (IEnumerable<string>)line.Verdicts) + "）"
+            ? "（伝統的評語：" + string.Join("・", line.Verdicts) + "）"
             : "";
         return $"原文「{line.Original}」\n書き下し：{line.Yomikudashi}\n{body}{verdicts}";
     }
