@@ -6,7 +6,6 @@
  * Period n stands for lunar month (n + 10) % 12 + 1: period 0 is month 11 and period 2 is month 1.
  * The whole list is also pulled into the combined collection in PremiumReadingLibrary.
  */
-using ZhouyiPro.Text.Library;
 
 namespace ZhouyiPro.Text.Library;
 

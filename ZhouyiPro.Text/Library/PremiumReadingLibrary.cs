@@ -2,7 +2,6 @@
  * Joins the entries of ten libraries into one list, built once on the first AllEntries call.
  * Enabled is a separate settable flag.
  */
-using ZhouyiPro.Text.Library;
 
 namespace ZhouyiPro.Text.Library;
 
