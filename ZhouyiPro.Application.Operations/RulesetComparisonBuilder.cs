@@ -114,7 +114,7 @@ public static class RulesetComparisonBuilder
     private static string FocusDescription(HexagramReading reading) => reading.FocusRule switch
     {
         FocusRule.PrimaryHexagramStatement => "本卦の卦辞",
-        FocusRule.TransformedHexagramStatement => $"之卦の卦辞",
+        FocusRule.TransformedHexagramStatement => "之卦の卦辞",
         FocusRule.ChangingLines =>
             $"変爻（{string.Join("・", reading.FocusTargets.Select(PositionLabel))}）の爻辞",
         FocusRule.UnchangedLines =>
