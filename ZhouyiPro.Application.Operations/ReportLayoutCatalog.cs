@@ -18,8 +18,8 @@ public sealed record ReportChapterInfo(string Key, string DisplayName, string De
 public static class ReportLayoutCatalog
 {
     /// <summary>
-    /// This edition has six chapters. Four of its keys (overview, board, five-hexagram-map,
-    /// line-position-guide, and also domain-reading) reappear with the same text in the complete
+    /// This edition has six chapters. Five of its keys (overview, board, five-hexagram-map,
+    /// line-position-guide and domain-reading) reappear with the same text in the complete
     /// list, so a key is unique only within its own list.
     /// </summary>
     public static IReadOnlyList<ReportChapterInfo> StandardChapters { get; } =
@@ -33,8 +33,8 @@ public static class ReportLayoutCatalog
     ];
 
     /// <summary>
-    /// This edition has seventeen chapters and includes every key in the standard list, though not
-    /// always at the same place in the order; domain-reading comes last in both lists.
+    /// This edition has seventeen chapters and includes every key in the standard list but narrative,
+    /// though not always at the same place in the order; domain-reading comes last in both lists.
     /// </summary>
     public static IReadOnlyList<ReportChapterInfo> CompleteChapters { get; } =
     [
