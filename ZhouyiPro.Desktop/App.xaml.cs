@@ -260,7 +260,7 @@ public partial class App : WpfApplication
             return;
         }
 
-        // 開運帖記：PDF確認用（--export-techo-pdf [outputDirectory] [--year YEAR]）
+        // 開運手帳：PDF確認用（--export-techo-pdf [outputDirectory] [--year YEAR]）
         var exportTechoPdf = TryGetArgValue(e.Args, "--export-techo-pdf");
         if (exportTechoPdf is not null)
         {
@@ -774,7 +774,7 @@ public partial class App : WpfApplication
     }
 
     /// <summary>
-    /// 開運帖記の確認用：指定年（既定は本年）の帖記PDFを outputDirectory に書き出す。
+    /// 開運手帳の確認用：指定年（既定は本年）の手帳PDFを outputDirectory に書き出す。
     /// </summary>
     private static bool ExportKaiunTechoPdf(IServiceProvider provider, string outputDirectory, string? yearText)
     {
@@ -1568,7 +1568,7 @@ public partial class App : WpfApplication
     }
 
     /// <summary>
-    /// プレミアム版限定の一括量産（--export-batch）：顧客DBを横断して、開運帖記／
+    /// プレミアム版限定の一括量産（--export-batch）：顧客DBを横断して、開運手帳／
     /// 前回との比較／月次深読みを一括で作る。対象は PremiumBatchPlanner が選び、
     /// 顧客ごとのPDFを outputDirectory/{表示名_CustomerId}/ へ出す。最後に
     /// batch-summary.json（件数・成果物一覧・失敗理由）を書く。
