@@ -523,13 +523,13 @@ public partial class App : WpfApplication
         // 鑑定文の磨き：ローカルAIが使えないときはオフラインの整形へ切り替える。
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<LlamaServerHost>(),
-            "あなたは周易（易占）の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。卦名（乾為天・地天泰 等）、爻位（初爻〜上爻・用九・用六）、本卦・之卦・互卦・錯卦・綜卦、変爻解釈規則などの占い用語は意味を解釈し直さず、そのままの表記で残すこと。立筮結果（引かれた爻の値）を勝手に変えないこと。新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new FortuneKit.LocalAi.OfflineTextPolisher("本鑑定は周易上の傾向整理としてお読みください。")));
+            ZhouyiAppPlatform.PolisherSystemPrompt,
+            new FortuneKit.LocalAi.OfflineTextPolisher(ZhouyiAppPlatform.OfflinePolisherTrailer)));
         // The chat service gets the shared host plus a fixed reply to show when no local model can
         // run, which points users to the guide and the glossary.
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「六十四卦事典」の用語辞典をご覧ください。"));
+            ZhouyiAppPlatform.ChatUnavailableGuidance));
         // AskAiAssistantUseCase is transient and uses the chat singleton registered just above.
         services.AddTransient<AskAiAssistantUseCase>();
         // SNS投稿の下書き：ローカルAIが使えないときはオフラインの下書き部品を使う。
