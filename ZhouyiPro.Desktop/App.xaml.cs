@@ -1120,7 +1120,7 @@ public partial class App : WpfApplication
         // Intermediate kits include the whole glossary as FAQs. Express kits include only its
         // first 15 entries.
         var masteredGlossary = level == LecturerKitLevel.Intermediate
-            ? (IReadOnlyList<GlossaryEntry>)MasterCatalog.Glossary
+            ? MasterCatalog.Glossary
             : MasterCatalog.Glossary.Take(15).ToList();
         var faqs = masteredGlossary.Select(g => new LecturerKitFaqDto(g.Label, g.Value)).ToList();
 
