@@ -1119,10 +1119,10 @@ public partial class App : WpfApplication
         var quiz = LecturerKitContentBuilder.BuildQuiz(reading, provider.GetRequiredService<IHexagramMasterProvider>(), level);
         // Intermediate kits include the whole glossary as FAQs. Express kits include only its
         // first 15 entries.
-        var masteredGlossary = level == LecturerKitLevel.Intermediate
+        var glossaryEntries = level == LecturerKitLevel.Intermediate
             ? MasterCatalog.Glossary
             : MasterCatalog.Glossary.Take(15).ToList();
-        var faqs = masteredGlossary.Select(g => new LecturerKitFaqDto(g.Label, g.Value)).ToList();
+        var faqs = glossaryEntries.Select(g => new LecturerKitFaqDto(g.Label, g.Value)).ToList();
 
         var exporter = provider.GetRequiredService<ILecturerKitPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
