@@ -108,7 +108,7 @@ public sealed class ZhouyiEngine : IZhouyiEngine
         ArgumentNullException.ThrowIfNull(subject);
         ArgumentNullException.ThrowIfNull(cast);
 
-        var trace = new List<string>();
+        var warnings = new List<string>();
         var primaryKey = cast.PrimaryLinesKey;
         var transformedKey = cast.TransformedLinesKey;
 
@@ -148,7 +148,7 @@ public sealed class ZhouyiEngine : IZhouyiEngine
             FocusRule: focusRule,
             FocusTargets: focusPositions,
             MasterVersion: EngineMasterVersion,
-            Warnings: trace);
+            Warnings: warnings);
     }
 
     /// <summary>
