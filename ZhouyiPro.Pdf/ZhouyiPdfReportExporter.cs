@@ -359,7 +359,7 @@ public sealed class ZhouyiPdfReportExporter : IReadingReportExporter, IReadingRe
         chapters.Add(
             new(
                 "narrative",
-                c => AddReadingNarrativePages(c, ctx, ExcludeV2GuideSections(request.ReadingText), "鑑定本文", "六十四卦が照らす、あなたへの言葉", null)));
+                c => AddReadingNarrativePages(c, ctx, ExcludeGuideSections(request.ReadingText), "鑑定本文", "六十四卦が照らす、あなたへの言葉", null)));
         // This key and domain-reading also occur in the complete list, but each report kind has
         // its own settings list, so hiding one here does not affect the complete report.
         chapters.Add(
@@ -961,7 +961,7 @@ public sealed class ZhouyiPdfReportExporter : IReadingReportExporter, IReadingRe
     /// <summary>
     /// Removes only the two guide sections, which the standard report renders as separate chapters.
     /// </summary>
-    internal static string ExcludeV2GuideSections(string readingText) =>
+    internal static string ExcludeGuideSections(string readingText) =>
         RemoveSectionsByHeading(
             readingText,
             heading =>
