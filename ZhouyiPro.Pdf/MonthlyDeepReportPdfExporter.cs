@@ -377,7 +377,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
                         bool changing = reading.ChangingLinePositions.Contains(l.Position);
                         string bg = changing ? ChangingLineHighlightBg : "#FFFFFF";
                         string correspondingLabel = PositionLabel(l.CorrespondingPosition);
-                        string positionLabel = l.IsCorresponding
+                        string correspondenceLabel = l.IsCorresponding
                             ? $"{correspondingLabel}・正応"
                             : $"{correspondingLabel}・不応";
                         // Joins the supportive neighbour positions. Neighbours 1 and 3 print
@@ -398,7 +398,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
                         table.Cell().Background(bg).BorderBottom(0.6f).BorderColor(p.Line).Padding(3)
                             .Text(l.IsCentral ? "中" : "―").FontSize(7.8f);
                         table.Cell().Background(bg).BorderBottom(0.6f).BorderColor(p.Line).Padding(3)
-                            .Text(positionLabel).FontSize(7.6f);
+                            .Text(correspondenceLabel).FontSize(7.6f);
                         table.Cell().Background(bg).BorderBottom(0.6f).BorderColor(p.Line).Padding(3)
                             .Text(relationLabel).FontSize(7.6f);
                     }
