@@ -171,8 +171,6 @@ public sealed class ZhouyiPdfReportExporter : IReadingReportExporter, IReadingRe
         // without it.
         cancellationToken.ThrowIfCancellationRequested();
 
-        _ = request.Kind;
-
         PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
 
         var ctx = new PdfReportContext(
