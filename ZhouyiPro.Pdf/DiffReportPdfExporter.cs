@@ -16,7 +16,7 @@ using ZhouyiPro.Application.Operations;
 namespace ZhouyiPro.Pdf;
 
 /// <summary>
-/// 同一ユーザーのリピーター差分レポートをQuestPdfで作成する出力アダプターです。
+/// 同一ユーザーのリピーター差分レポートをQuestPDFで作成する出力アダプターです。
 /// </summary>
 public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
 {
