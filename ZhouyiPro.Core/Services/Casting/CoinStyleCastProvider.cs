@@ -6,7 +6,7 @@ using ZhouyiPro.Core.Domain;
 namespace ZhouyiPro.Core.Services.Casting;
 
 /// <summary>
-/// 小銭法（Coin）・本手（Honzei）・中筭（Chuzei）の立筮法プロバイダ。
+/// 三枚銅貨法（Coin）・本筮法（Honzei）・中筮法（Chuzei）の立筮法プロバイダ。
 ///
 /// <para>
 /// 六爻それぞれを、立筮法ごとの確率表（<see cref="CoinWeights"/>・
@@ -43,9 +43,9 @@ public sealed class CoinStyleCastProvider : ICastProvider
 
     /// <summary>立筮法ごとの爻値確率表（weight=整数の比率）。</summary>
     /// <remarks>
-    /// 小銭法は老陰:少陽:少陰:老陽 = 1:3:3:1。
-    /// 本手は 1:5:7:3。
-    /// 中筭は<see cref="CoinWeights"/>と同一の比率を共有する。
+    /// 三枚銅貨法は老陰:少陽:少陰:老陽 = 1:3:3:1。
+    /// 本筮法は 1:5:7:3。
+    /// 中筮法は<see cref="CoinWeights"/>と同一の比率を共有する。
     /// </remarks>
     public static readonly IReadOnlyList<(LineValue Value, int Weight)> CoinWeights =
         new[]
@@ -68,7 +68,7 @@ public sealed class CoinStyleCastProvider : ICastProvider
             (LineValue.OldYang,   3),
         };
 
-    /// <summary>中筭の確率表。小銭法と同一の比率を共有。</summary>
+    /// <summary>中筮法の確率表。三枚銅貨法と同一の比率を共有。</summary>
     public static readonly IReadOnlyList<(LineValue Value, int Weight)> ChuzeiWeights =
         CoinWeights;
 
