@@ -276,7 +276,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             : "master整合性: 異常あり - " + string.Join(" / ", report.Issues);
     }
 
-    // 対相比較画面
+    // 相性鑑定画面
     public ZhouyiCompatibilityResult? LastCompatibility { get => _lastCompatibility; private set => SetProperty(ref _lastCompatibility, value); }
 
     /// <summary>
